@@ -222,7 +222,7 @@ namespace Torvoza.Kingshop.NewDal
                                 continue;
                             }
 
-                            customer.GetWaybillAppKey(ksCustomer_ID, ref realUserId, ref appKey);
+                            customer.GetWaybillAppKey(ksCustomer_ID, out realUserId, out appKey);
                             DataRow[] drs = dsInfo.Tables[0].Select(string.Format("KSCustomer_ID='{0}'", ksCustomer_ID));
                             foreach (DataRow dr in drs)
                             {

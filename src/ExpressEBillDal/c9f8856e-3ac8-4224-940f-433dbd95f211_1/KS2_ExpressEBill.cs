@@ -7,11 +7,10 @@ using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Core;
 using Torvoza.Common.Dal;
 using Torvoza.Fgs.DAL;
-using Torvoza.Fgs.DAL.Common;
 
 namespace Torvoza.Kingshop.NewDal
 {
-    public class KS2_ExpressEBill
+    public partial class KS2_ExpressEBill
     {
         #region 获取订单电子面单信息
         /// <summary>

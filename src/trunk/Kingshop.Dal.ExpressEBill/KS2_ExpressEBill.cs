@@ -59,12 +59,12 @@ namespace Torvoza.Kingshop.NewDal
                         DataSet dsOrder = db.ExecuteDataSet(dbCommand);
                         foreach (DataRow drOrder in dsOrder.Tables[0].Rows)
                         {
-                            Common.AddressInfo sendaddressInfo = Common.AddressDetailParse(drOrder["SendAddress"]?.ToString(), dtArea);
+                            Commons.Common.AddressInfo sendaddressInfo = Commons.Common.AddressDetailParse(drOrder["SendAddress"]?.ToString(), dtArea);
                             drOrder["SendState"] = sendaddressInfo.State;
                             drOrder["SendCity"] = sendaddressInfo.City;
                             drOrder["SendDistrict"] = sendaddressInfo.District;
 
-                            Common.AddressInfo receiveraddressInfo = Common.AddressDetailParse(drOrder["ReceiverAddress"]?.ToString(), dtArea);
+                            Commons.Common.AddressInfo receiveraddressInfo = Commons.Common.AddressDetailParse(drOrder["ReceiverAddress"]?.ToString(), dtArea);
                             drOrder["ReceiverState"] = receiveraddressInfo.State;
                             drOrder["ReceiverCity"] = receiveraddressInfo.City;
                             drOrder["ReceiverDistrict"] = receiveraddressInfo.District;
@@ -126,12 +126,12 @@ namespace Torvoza.Kingshop.NewDal
                         DataSet dsOrder = db.ExecuteDataSet(dbCommand);
                         foreach (DataRow drOrder in dsOrder.Tables[0].Rows)
                         {
-                            Common.AddressInfo sendaddressInfo = Common.AddressDetailParse(drOrder["SendAddress"]?.ToString(), dtArea);
+                            Commons.Common.AddressInfo sendaddressInfo = Commons.Common.AddressDetailParse(drOrder["SendAddress"]?.ToString(), dtArea);
                             drOrder["SendState"] = sendaddressInfo.State;
                             drOrder["SendCity"] = sendaddressInfo.City;
                             drOrder["SendDistrict"] = sendaddressInfo.District;
 
-                            Common.AddressInfo receiveraddressInfo = Common.AddressDetailParse(drOrder["ReceiverAddress"]?.ToString(), dtArea);
+                            Commons.Common.AddressInfo receiveraddressInfo = Commons.Common.AddressDetailParse(drOrder["ReceiverAddress"]?.ToString(), dtArea);
                             drOrder["ReceiverState"] = receiveraddressInfo.State;
                             drOrder["ReceiverCity"] = receiveraddressInfo.City;
                             drOrder["ReceiverDistrict"] = receiveraddressInfo.District;
@@ -191,12 +191,12 @@ namespace Torvoza.Kingshop.NewDal
                         DataSet dsOrder = db.ExecuteDataSet(dbCommand);
                         foreach (DataRow drOrder in dsOrder.Tables[0].Rows)
                         {
-                            Common.AddressInfo sendaddressInfo = Common.AddressDetailParse(drOrder["SendAddress"]?.ToString(), dtArea);
+                            Commons.Common.AddressInfo sendaddressInfo = Commons.Common.AddressDetailParse(drOrder["SendAddress"]?.ToString(), dtArea);
                             drOrder["SendState"] = sendaddressInfo.State;
                             drOrder["SendCity"] = sendaddressInfo.City;
                             drOrder["SendDistrict"] = sendaddressInfo.District;
 
-                            Common.AddressInfo receiveraddressInfo = Common.AddressDetailParse(drOrder["ReceiverAddress"]?.ToString(), dtArea);
+                            Commons.Common.AddressInfo receiveraddressInfo = Commons.Common.AddressDetailParse(drOrder["ReceiverAddress"]?.ToString(), dtArea);
                             drOrder["ReceiverState"] = receiveraddressInfo.State;
                             drOrder["ReceiverCity"] = receiveraddressInfo.City;
                             drOrder["ReceiverDistrict"] = receiveraddressInfo.District;
@@ -257,12 +257,12 @@ namespace Torvoza.Kingshop.NewDal
                         DataSet dsOrder = db.ExecuteDataSet(dbCommand);
                         foreach (DataRow drOrder in dsOrder.Tables[0].Rows)
                         {
-                            Common.AddressInfo sendaddressInfo = Common.AddressDetailParse(drOrder["SendAddress"]?.ToString(), dtArea);
+                            Commons.Common.AddressInfo sendaddressInfo = Commons.Common.AddressDetailParse(drOrder["SendAddress"]?.ToString(), dtArea);
                             drOrder["SendState"] = sendaddressInfo.State;
                             drOrder["SendCity"] = sendaddressInfo.City;
                             drOrder["SendDistrict"] = sendaddressInfo.District;
 
-                            Common.AddressInfo receiveraddressInfo = Common.AddressDetailParse(drOrder["ReceiverAddress"]?.ToString(), dtArea);
+                            Commons.Common.AddressInfo receiveraddressInfo = Commons.Common.AddressDetailParse(drOrder["ReceiverAddress"]?.ToString(), dtArea);
                             drOrder["ReceiverState"] = receiveraddressInfo.State;
                             drOrder["ReceiverCity"] = receiveraddressInfo.City;
                             drOrder["ReceiverDistrict"] = receiveraddressInfo.District;

@@ -6,10 +6,6 @@ using System.Data.Common;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Core;
 using Torvoza.Kingshop.Commons;
-using Torvoza.Kingshop.Commons.Models;
-using Torvoza.Kingshop.Commons.Models.Basic;
-using Torvoza.Kingshop.Commons.Models.Basic.Express;
-using Torvoza.Kingshop.Commons.Models.RetailOrder;
 
 namespace Torvoza.Kingshop.NewDal
 {

@@ -171,7 +171,7 @@ namespace Torvoza.Kingshop.NewDal
                             }
                             string realUserId = string.Empty;
                             string appKey = string.Empty;
-                            kc.GetWaybillAppKey(ksCustomerID, ref realUserId, ref appKey);
+                            kc.GetWaybillAppKey(ksCustomerID, out realUserId, out appKey);
                             DataRow[] drs = ds.Tables[0].Select(string.Format("KSCustomer_ID='{0}'", ksCustomerID));
                             foreach (var d in drs)
                             {

@@ -14,7 +14,7 @@ using Torvoza.Fgs.DAL;
 
 namespace Torvoza.Kingshop.NewDal
 {
-    public class KS2_ExpressEBill
+    public partial class KS2_ExpressEBill
     {
         /// <summary>
         /// 保存京东电子面单
