@@ -292,7 +292,7 @@ namespace System.Data.SqlClient
                 return last.Is("UNION") || last.Is("ALL") || last.Is("EXCEPT") || last.Is("INTERSECT")
                     || (current[0].Is("INSERT") && !current.Any(x => x.Is("SELECT") || x.Is("VALUES")));
             if (node.Is("SET")) return current[0].Is("UPDATE") && !current.Any(x => x.Is("SET"));
-            return false;
+            return node.Is("DROP") && current[0].Is("ALTER") && current.Count == 3;
         }
 
         private static void Flush(List<List<Node>> statements, ref List<Node> current)
