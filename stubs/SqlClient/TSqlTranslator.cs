@@ -234,7 +234,7 @@ namespace System.Data.SqlClient
             }
             foreach (Node node in n)
             {
-                if (node.Kind == TokKind.Group) node.Kids = Rewrite(node.Kids);
+                if (node.Kind == TokKind.Group) node.Kids = DetachOrderBy(Rewrite(node.Kids));
             }
             RewriteTop(n);
             RewritePlus(n);
@@ -267,6 +267,45 @@ namespace System.Data.SqlClient
                     n.InsertRange(end, limit);
                 }
             }
+        }
+
+        /// <summary>
+        /// SQLite 的子查询里 ORDER BY 看不到外层的列: (SELECT x FROM ... ORDER BY o LIMIT 1)
+        /// → (SELECT __v FROM (SELECT x AS __v, o AS __o0 FROM ...) ORDER BY __o0 LIMIT 1)
+        /// </summary>
+        private static List<Node> DetachOrderBy(List<Node> k)
+        {
+            int order = k.FindIndex(x => x.Is("ORDER"));
+            int from = k.FindIndex(x => x.Is("FROM"));
+            if (k.Count == 0 || !k[0].Is("SELECT") || order < 0 || from < 0 || k.Any(x => x.Is("UNION"))) return k;
+            int first = k[1].Is("DISTINCT") ? 2 : 1;
+            List<List<Node>> items = SplitComma(k.GetRange(first, from - first));
+            if (items.Count != 1) return k;
+            List<Node> item = items[0];
+            if (item.Count > 2 && IsName(item[item.Count - 1]) && (item[item.Count - 2].Is("AS") || IsOperandEnd(item[item.Count - 2])))
+                item = item.GetRange(0, item[item.Count - 2].Is("AS") ? item.Count - 2 : item.Count - 1);
+            int limit = k.FindIndex(order, x => x.Is("LIMIT"));
+            int end = limit < 0 ? k.Count : limit;
+
+            List<Node> inner = k.GetRange(0, first).Concat(item).Concat(new[] { new Node(TokKind.Word, "AS"), new Node(TokKind.Word, "__v") }).ToList();
+            List<Node> outer = new List<Node> { new Node(TokKind.Word, "SELECT"), new Node(TokKind.Word, "__v"), new Node(TokKind.Word, "FROM"), null, new Node(TokKind.Word, "ORDER"), new Node(TokKind.Word, "BY") };
+            List<List<Node>> terms = SplitComma(k.GetRange(order + 2, end - order - 2));
+            for (int i = 0; i < terms.Count; i++)
+            {
+                List<Node> term = terms[i];
+                bool direction = term[term.Count - 1].Is("ASC") || term[term.Count - 1].Is("DESC");
+                inner.Add(new Node(TokKind.Sym, ","));
+                inner.AddRange(term.GetRange(0, direction ? term.Count - 1 : term.Count));
+                inner.Add(new Node(TokKind.Word, "AS"));
+                inner.Add(new Node(TokKind.Word, "__o" + i));
+                if (i > 0) outer.Add(new Node(TokKind.Sym, ","));
+                outer.Add(new Node(TokKind.Word, "__o" + i));
+                if (direction) outer.Add(term[term.Count - 1]);
+            }
+            inner.AddRange(k.GetRange(from, order - from));
+            outer[3] = new Node(TokKind.Group, null, inner);
+            outer.AddRange(k.GetRange(end, k.Count - end));
+            return outer;
         }
 
         /// <summary>a + b → tsql_add(a, b): 字符串相连, 数字相加, 与 SQL Server 相同</summary>
