@@ -400,7 +400,7 @@ namespace System.Data.SqlClient
         private static object ConvertTo(object value, Type type)
         {
             if (type == typeof(string) && value is double d) return d.ToString(CultureInfo.InvariantCulture);
-            if (type == typeof(bool) && value is string s) return s == "1" || bool.Parse(s);
+            if (type == typeof(bool) && value is string s) return s == "1" || (s != "0" && bool.Parse(s));
             if (type == typeof(byte[])) return value;
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
