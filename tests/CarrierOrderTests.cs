@@ -109,7 +109,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
         private static string Sender(DataRow row)
         {
-            return row["SendPerson"] + "|" + row["SendMobile"];
+            return Cols(row, "SendPerson", "SendMobile");
         }
 
         [Fact]
@@ -126,17 +126,17 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
             Sql("INSERT INTO Options ([Name], [Data]) VALUES ('KS2_IsEnableSFUnitedStore', '1')");
             DataTable on = Dal.SFSelectByOrderID(Orders("R1", "R2"));
-            Assert.Equal("仓库地址|ORG-W", Cols(on.Select("RetailOrderID = 'R1'")[0]));
-            Assert.Equal("店铺地址|ORG-C", Cols(on.Select("RetailOrderID = 'R2'")[0]));
+            Assert.Equal("仓库地址|ORG-W", UnitedStore(on.Select("RetailOrderID = 'R1'")[0]));
+            Assert.Equal("店铺地址|ORG-C", UnitedStore(on.Select("RetailOrderID = 'R2'")[0]));
 
             DataRow one = Dal.SFSelectByRetailOrderID("R2").Rows.Cast<DataRow>().Single();
             Assert.Equal("李四", one["ReceiverName"]);
             Assert.False(Convert.ToBoolean(one["IsInsurance"]));
         }
 
-        private static string Cols(DataRow row)
+        private static string UnitedStore(DataRow row)
         {
-            return row["StockAddress"] + "|" + row["SFUnitedStoreSenderOrgCode"];
+            return Cols(row, "StockAddress", "SFUnitedStoreSenderOrgCode");
         }
 
         [Fact]
@@ -199,7 +199,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
         private static string OptionCols(DataRow row)
         {
-            return string.Join("|", new[] { "StockType", "StockID", "IsUseAloneYunda", "IsUseAloneZTO", "IsUseAloneKuaYue" }.Select(c => row[c].ToString()));
+            return Cols(row, "StockType", "StockID", "IsUseAloneYunda", "IsUseAloneZTO", "IsUseAloneKuaYue");
         }
 
         [Theory]

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Microsoft.Practices.EnterpriseLibrary.Data;
@@ -68,6 +69,12 @@ namespace Torvoza.Kingshop.NewDal.Tests
             DataSet ds = new DataSet();
             ds.Tables.AddRange(tables);
             return ds;
+        }
+
+        /// <summary>一行里几列的值, 以 | 相连</summary>
+        protected static string Cols(DataRow row, params string[] names)
+        {
+            return string.Join("|", names.Select(n => row[n].ToString()));
         }
 
         protected static object[] Row(params object[] values)

@@ -85,7 +85,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
         private static string Param(DataRow row)
         {
-            return string.Join("|", new[] { "RealUserId", "AppKey", "WaybillCode", "PrintData" }.Select(c => row[c].ToString()));
+            return Cols(row, "RealUserId", "AppKey", "WaybillCode", "PrintData");
         }
 
         [Fact]
@@ -122,7 +122,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
         private static string Print(DataRow row)
         {
-            return row["ExpressNo"] + "|" + row["KSCustomer_ID"] + "|" + row["PrintData"];
+            return Cols(row, "ExpressNo", "KSCustomer_ID", "PrintData");
         }
 
         [Fact]
@@ -146,7 +146,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
         private static string Areas(DataRow row)
         {
-            return string.Join("|", new[] { "SendState", "SendCity", "SendDistrict", "ReceiverState", "ReceiverCity", "ReceiverDistrict" }.Select(c => row[c].ToString()));
+            return Cols(row, "SendState", "SendCity", "SendDistrict", "ReceiverState", "ReceiverCity", "ReceiverDistrict");
         }
 
         [Fact]

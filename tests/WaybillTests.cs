@@ -69,11 +69,6 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal("FX|PDX|CPX|SX|BCX", Cols(Saved("OX"), "Feature", "PrintData", "CpCode", "KSCustomer_ID", "ShippingBranchCode"));
         }
 
-        private static string Cols(DataRow row, params string[] names)
-        {
-            return string.Join("|", names.Select(n => row[n] is DBNull ? string.Empty : row[n].ToString()));
-        }
-
         [Fact]
         public void Job5_SaveBatch_FindsOrdersThroughSortingAndSkipsSavedOnes()
         {
