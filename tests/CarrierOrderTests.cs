@@ -38,7 +38,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
         private static DataTable Orders(params string[] ids)
         {
-            return Table("T", "RetailOrderID", ids.Select(id => Row(id)).ToArray());
+            return Ids("RetailOrderID", ids);
         }
 
         [Fact]

@@ -64,6 +64,12 @@ namespace Torvoza.Kingshop.NewDal.Tests
             return dt;
         }
 
+        /// <summary>一列的表, 如 RetailOrderID 的列表</summary>
+        protected static DataTable Ids(string column, params string[] ids)
+        {
+            return Table("T", column, ids.Select(id => Row(id)).ToArray());
+        }
+
         protected static DataSet Set(params DataTable[] tables)
         {
             DataSet ds = new DataSet();

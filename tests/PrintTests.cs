@@ -28,11 +28,6 @@ namespace Torvoza.Kingshop.NewDal.Tests
                 INSERT INTO CustomerAddress (Customer_ID, AddressID, Address, Consignee, Mobile, PostCode) VALUES ('C01', 'AD1', N'深圳市南山区后海3号', N'孙收', '137', '518000')");
         }
 
-        private static DataTable Ids(string column, params string[] ids)
-        {
-            return Table("T", column, ids.Select(id => Row(id)).ToArray());
-        }
-
         [Fact]
         public void Job10_GetCaiNiaoPrintParameter_AccountFromChannelOption()
         {
