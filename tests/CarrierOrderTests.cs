@@ -220,6 +220,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal(rows, goods.Rows.Count);
             Assert.All(goods.Rows.Cast<DataRow>(), r => Assert.Equal("衬衫", r["Goods_Name"]));
             Assert.All(goods.Rows.Cast<DataRow>(), r => Assert.Equal("SO1", r["SortingID"]));
+            Assert.Equal(SchemaTables, TableNames());
             if (mode == "2")
             {
                 Assert.Equal("A-01,A-02,B-01", string.Join(",", goods.Rows.Cast<DataRow>().Select(r => r["Location"])));

@@ -21,6 +21,8 @@ namespace Torvoza.Kingshop.NewDal.Tests
     {
         protected readonly KS2_ExpressEBill Dal = new KS2_ExpressEBill();
         private readonly string file = Path.Combine(Path.GetTempPath(), "eoms-test-" + Guid.NewGuid().ToString("N") + ".db");
+        /// <summary>schema 建成时库里的表</summary>
+        protected readonly string[] SchemaTables;
 
         protected DbTest()
         {
@@ -29,6 +31,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             foreach (string batch in Regex.Split(schema, @"^\s*GO\s*$", RegexOptions.Multiline)) Dal.ExecuteSqlString(batch);
             Sql(@"INSERT INTO KS2_Area (ID, Name, Type, ParentID) VALUES (330000, N'浙江省', 3, 0), (330100, N'杭州市', 4, 330000),
                 (330106, N'西湖区', 5, 330100), (440000, N'广东省', 3, 0), (440300, N'深圳市', 4, 440000), (440305, N'南山区', 5, 440300)");
+            SchemaTables = TableNames();
         }
 
         protected int Sql(string sql)
@@ -43,6 +46,12 @@ namespace Torvoza.Kingshop.NewDal.Tests
             {
                 return db.ExecuteDataSet(cmd).Tables[0];
             }
+        }
+
+        /// <summary>库 (替身的 SQLite 文件) 里现有的表</summary>
+        protected string[] TableNames()
+        {
+            return Query("SELECT name FROM sqlite_master WHERE type = 'table' ORDER BY name").Rows.Cast<DataRow>().Select(r => (string)r[0]).ToArray();
         }
 
         protected object Scalar(string sql)

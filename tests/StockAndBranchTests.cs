@@ -61,6 +61,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
             Dal.Delete(Set(Bindings(Row("C01", 1, "", "S01", "ZTO", "B02", "A2", "", 1))));
             Assert.Equal("W01", Dal.Find(new DataSet()).Result.Tables[0].Rows.Cast<DataRow>().Single()["StockID"]);
+            Assert.Equal(SchemaTables, TableNames());
         }
 
         [Fact]
@@ -77,6 +78,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
             DataSet wrongType = Set(Table("dtStockID", "StockID, StockType", Row("C01", 2)));
             Assert.Empty(Dal.Find(wrongType).Result.Tables[0].Rows);
+            Assert.Equal(SchemaTables, TableNames());
         }
 
         [Fact]

@@ -29,10 +29,11 @@ namespace Torvoza.Core
 
         /// <summary>
         /// 新的临时表名, 可直接使用, 也可放在 [] 里或 IX_ 之后; 别的连接也能读到这张表
+        /// (SQL Server 的全局临时表 ##, 建它的连接关闭时删除)
         /// </summary>
         public static string NewTempTableName()
         {
-            return "TMP_" + Guid.NewGuid().ToString("N");
+            return "##" + Guid.NewGuid().ToString("N");
         }
 
         /// <summary>

@@ -64,7 +64,11 @@ namespace System.Data.SqlClient
 
         public override void Close()
         {
-            if (Inner != null) Inner.Dispose();
+            if (Inner != null)
+            {
+                TSqlEngine.DropGlobalTemps(Inner);
+                Inner.Dispose();
+            }
             Inner = null;
         }
 

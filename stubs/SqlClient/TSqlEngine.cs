@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlClient
@@ -13,6 +14,9 @@ namespace System.Data.SqlClient
     internal static class TSqlEngine
     {
         private const string FunctionTable = "__TSqlFunction";
+
+        /// <summary>每条连接建的 ## 全局临时表</summary>
+        private static readonly ConditionalWeakTable<SqliteConnection, List<string>> GlobalTemps = new ConditionalWeakTable<SqliteConnection, List<string>>();
 
         internal sealed class BatchResult
         {
@@ -78,6 +82,14 @@ namespace System.Data.SqlClient
                 object value = Scalar(c, "SELECT " + body, p);
                 return value is DBNull ? null : value;
             }, false);
+        }
+
+        /// <summary>连接关闭时删去它建的 ## 全局临时表, 与 SQL Server 相同</summary>
+        public static void DropGlobalTemps(SqliteConnection c)
+        {
+            if (!GlobalTemps.TryGetValue(c, out List<string> names)) return;
+            foreach (string name in names) Scalar(c, "DROP TABLE IF EXISTS " + name, null);
+            GlobalTemps.Remove(c);
         }
 
         #endregion
@@ -155,6 +167,8 @@ namespace System.Data.SqlClient
                     while (reader.NextResult());
                 }
             }
+            string made = createdTable ?? (s[0].Is("CREATE") && s.Count > 2 && s[1].Is("TABLE") ? s[2].Text : null);
+            if (made != null && made.StartsWith("\"##", StringComparison.Ordinal)) GlobalTemps.GetOrCreateValue(c).Add(made);
             long affected = -1;
             if (createdTable != null) affected = (long)Scalar(c, "SELECT COUNT(*) FROM " + createdTable, null);
             else if (s[0].Is("INSERT") || s[0].Is("UPDATE") || s[0].Is("DELETE")) affected = (long)Scalar(c, "SELECT changes()", null);

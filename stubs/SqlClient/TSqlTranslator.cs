@@ -130,7 +130,9 @@ namespace System.Data.SqlClient
                 else if (char.IsLetter(c) || c == '_' || c == '#')
                 {
                     while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == '#' || s[i] == '$')) i++;
-                    yield return new Node(TokKind.Word, s.Substring(start, i - start));
+                    string word = s.Substring(start, i - start);
+                    // 含 # 的名字 (临时表 ##xxx 及其索引 IX_##xxx) 在 SQLite 里要加引号
+                    yield return word.Contains('#') ? new Node(TokKind.Ident, "\"" + word + "\"") : new Node(TokKind.Word, word);
                 }
                 else
                 {
