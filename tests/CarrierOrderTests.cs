@@ -48,7 +48,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             DataTable dt = Dal.SelectByOrderID(Orders("R1", "R2"));
 
             DataRow r1 = dt.Select("RetailOrderID = 'R1'").Single();
-            Assert.Equal(330000L, Convert.ToInt64(r1["StateCode"]));
+            Assert.Equal(330000L, r1["StateCode"]);
             Assert.Equal(330100L, Convert.ToInt64(r1["CityCode"]));
             Assert.Equal(330106L, Convert.ToInt64(r1["DistrictCode"]));
             Assert.Equal(33010601L, Convert.ToInt64(r1["StreetCode"]));
@@ -58,7 +58,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal("T9", r1["TemplateID"]);
             Assert.Equal("3", r1["AccessThridPartType"]);
             Assert.Equal("E1a,E1b", r1["MergedEOrderID"]);
-            Assert.True(Convert.ToBoolean(r1["IsInsurance"]));
+            Assert.Equal(true, r1["IsInsurance"]);
             Assert.Equal("SF1", r1["SFExpressType"]);
             Assert.Equal(5, Convert.ToInt32(r1["GoodsCount"]));
             Assert.Equal("W01", r1["SendUnitID"]);
@@ -175,6 +175,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal("ZTO-CN", row["JDCpCode"]);
             Assert.Equal("", row["SendStateID"]);
             Assert.Equal("3", row["AccessThridPartType"]);
+            Assert.Equal(new object[] { 88.5m, true }, new[] { row["PaymentAmount"], row["IsInsurance"] });
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal("http://t/1", row["TemplateUrl"]);
             Assert.Equal("{s}", row["SettingJson"]);
             Assert.Equal("PD1", row["PrintData"]);
-            Assert.True(Convert.ToBoolean(row["IsManual"]));
+            Assert.Equal(true, row["IsManual"]);
 
             DataRow pdd = Dal.GetPrintParameterCommon(Set(Ids("RetailOrderID", "R1")), "2", "KS2_PddNo").Tables[0].Rows[0];
             Assert.Equal("U3|K3", pdd["RealUserId"] + "|" + pdd["AppKey"]);
@@ -63,9 +63,11 @@ namespace Torvoza.Kingshop.NewDal.Tests
         public void Job10_DocumentPrintParameters_AccountOfEachSeller()
         {
             Documents();
-            Sql("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES ('S01', 'KS2_EExpressNo', 'S02')");
+            Sql("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES ('S01', 'KS2_EExpressNo', 'S02') INSERT INTO Delivery (DeliveryID) VALUES ('D3')");
+            Dal.SaveDocumentPrintingLog("D3", 1, "S01", "ZTO", "DX3", "", "ZTO", "", "", "PD-D3");
 
-            DataTable delivery = Dal.GetCaiNiaoWareDeliveryPrintParameter(Set(Ids("DeliveryID", "D1", "D2"))).Tables["KS2_ExpressEBill"];
+            DataTable delivery = Dal.GetCaiNiaoWareDeliveryPrintParameter(Set(Ids("DeliveryID", "D1", "D2", "D3"))).Tables["KS2_ExpressEBill"];
+            Assert.Equal("ZTO-CN", delivery.Select("DeliveryID = 'D3'")[0]["CpCode"]);
             Assert.Equal("U2|K2|DX1|PD-D1", Param(delivery.Select("DeliveryID = 'D1'")[0]));
             Assert.Equal("||DX2|PD-D2", Param(delivery.Select("DeliveryID = 'D2'")[0]));
 
@@ -126,7 +128,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Documents();
             Sql("UPDATE Delivery SET ExpressNo = 'OWN1' WHERE DeliveryID = 'D1' INSERT INTO KS2_ExpressPrintSetting (LogisticsID, EExpressType, TemplateType, CustomAreaTemplateID) VALUES ('ZTO', 2, 0, 'CA9')");
 
-            DataTable delivery = Dal.GetWareDeliveryEBillPrintData(Ids("DeliveryID", "D1", "D2")).Tables[0];
+            DataTable delivery = Dal.GetWareDeliveryEBillPrintData(Ids("DeliveryID", "d1", "d2")).Tables[0];
             Assert.Equal("OWN1|S01|PD-D1", Print(delivery.Select("DeliveryID = 'D1'")[0]));
             Assert.Equal("DX2||PD-D2", Print(delivery.Select("DeliveryID = 'D2'")[0]));
             Assert.Equal("http://t/jdc", delivery.Rows[0]["TemplateUrl"]);
@@ -155,7 +157,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
             DataRow sorting = Dal.GetSortingPrintingBaseData("SO1").Tables[0].Rows[0];
             Assert.Equal("浙江省|杭州市|西湖区|广东省|深圳市|南山区", Areas(sorting));
-            Assert.Equal(25.5m, Convert.ToDecimal(sorting["PaymentAmount"]));
+            Assert.Equal(25.5m, sorting["PaymentAmount"]);
             Assert.Equal(2, Convert.ToInt32(sorting["BoxCount"]));
             Assert.Equal("孙收", sorting["ReceiverName"]);
 

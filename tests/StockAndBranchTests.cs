@@ -131,7 +131,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal("BR2", address["BrandCode"]);
 
             Sql("INSERT INTO KS2_LogisticsEExpressAdd (LogisticsID, EExpressType, CpCode, UseLocalDeliveryAddress) VALUES ('ZTO', 1, 'ZTO', 1), ('YTO', 1, 'YTO', 0)");
-            Assert.True(Dal.GetLogisticsFieldUseLocalDeliveryAddressSetting("ZTO", "ZTO", 1));
+            Assert.True(Dal.GetLogisticsFieldUseLocalDeliveryAddressSetting("ZTO", "zto", 1));
             Assert.False(Dal.GetLogisticsFieldUseLocalDeliveryAddressSetting("YTO", "YTO", 1));
             Assert.False(Dal.GetLogisticsFieldUseLocalDeliveryAddressSetting("ZTO", "ZTO", 2));
         }

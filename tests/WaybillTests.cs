@@ -115,6 +115,8 @@ namespace Torvoza.Kingshop.NewDal.Tests
             DataRow detail = Query("SELECT * FROM KS2_ExpressEBillSubDetail").Rows.Cast<DataRow>().Single();
             Assert.Equal("<tpl/>", detail["HtmlTemplate"]);
             Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5), detail["InputTime"]);
+            Dal.SaveExpressEBillSubDetail(Table("T", "RetailOrderID, EOrderID, Htmldom, HtmlTemplate, InputTime", Row("R2", "E2", "", "", new DateTime(2024, 5, 1, 10, 0, 0)), Row("R3", "E3", "", "", new DateTime(2024, 5, 1, 11, 30, 0))));
+            Assert.Equal(2, Query("SELECT * FROM KS2_ExpressEBillSubDetail WHERE InputTime >= '2024-05-01' AND InputTime < '2024-05-02'").Rows.Count);
 
             Sql("INSERT INTO KS2_PickingOrders (PickingID, RetailOrderID) VALUES ('PK1', 'R4'), ('PK1', 'R5'), ('PK2', 'R6')");
             Dal.SavePickingPrintingLog("PK1", "PW1", "SA", "F", "PC", "BC", "BN", "PK", "PN", "PD", "ZTO", "S01");
@@ -216,11 +218,11 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Sql(string.Format("INSERT INTO [{0}] ([{1}]) VALUES ('DOC1'), ('DOC2')", table, idName));
             Sql(string.Format("INSERT INTO DocumentPrintingLog (OrderNO, OrderType, ExpressNo, LogisticsId) VALUES ('DOC1', {0}, 'EX1', 'ZTO'), ('DOC1', 9, 'EX9', 'JDL'), ('DOC2', 99, 'EX99', 'JDL')", (int)type));
 
-            Dal.UpdateExpressInfo("DOC1", (int)type, 12.5m, 1.25m);
+            Dal.UpdateExpressInfo("DOC1", (int)type, 5.994m, 0.61234m);
             Dal.UpdateExpressInfo("DOC2", 99, 1m, 1m);
 
             DataTable rows = Query(string.Format("SELECT ExpressNo, LogisticsID, PostFee, Heavy, IsPrintExpress FROM [{0}] ORDER BY [{1}]", table, idName));
-            Assert.Equal("EX1|ZTO|12.5|1.25|True", Cols(rows.Rows[0], "ExpressNo", "LogisticsID", "PostFee", "Heavy", "IsPrintExpress"));
+            Assert.Equal("EX1|ZTO|5.99|0.612|True", Cols(rows.Rows[0], "ExpressNo", "LogisticsID", "PostFee", "Heavy", "IsPrintExpress"));
             Assert.Equal("||||", Cols(rows.Rows[1], "ExpressNo", "LogisticsID", "PostFee", "Heavy", "IsPrintExpress"));
         }
 

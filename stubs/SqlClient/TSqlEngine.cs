@@ -1,6 +1,7 @@
 // 替身 (stand-in) 的一部分: 在 SQLite 上执行一个 T-SQL 批。
 // 把批切成语句, 自己处理 DECLARE/SET/SELECT @v =/IF ... BEGIN ... END ELSE ..., CREATE FUNCTION (函数体存在表 __TSqlFunction 里,
 // 每条连接打开时注册), 其余语句经 TSqlTranslator 改写后交给 SQLite; 结果集按 SQL Server 的类型 (int、bit、datetime ...) 装进 DataTable。
+// SELECT ... INTO 按源列的类型建表; 写入数字列的值由触发器转成列的类型; 连接关闭时删去它建的 ## 全局临时表。
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -156,23 +157,88 @@ namespace System.Data.SqlClient
             }
 
             string sql = TSqlTranslator.Translate(s, out string createdTable);
+            if (createdTable != null) sql = CreateInto(c, createdTable, sql, s, vars);
+            bool table = (s[0].Is("CREATE") || s[0].Is("ALTER")) && s.Count > 2 && s[1].Is("TABLE");
+            if (table && s[0].Is("ALTER")) StoreTriggers(c, s[2].Text, false);
             using (SqliteCommand cmd = Command(c, sql, s, vars))
             {
                 using (SqliteDataReader reader = cmd.ExecuteReader())
                 {
                     do
                     {
-                        if (reader.FieldCount > 0) result.Tables.Add(ToTable(reader));
+                        if (reader.FieldCount > 0) result.Tables.Add(ToTable(reader, ColumnTypes(c, reader, s, vars)));
                     }
                     while (reader.NextResult());
                 }
             }
-            string made = createdTable ?? (s[0].Is("CREATE") && s.Count > 2 && s[1].Is("TABLE") ? s[2].Text : null);
-            if (made != null && made.StartsWith("\"##", StringComparison.Ordinal)) GlobalTemps.GetOrCreateValue(c).Add(made);
+            if (table) StoreTriggers(c, s[2].Text, true);
+            if (table && s[0].Is("CREATE") && s[2].Text.StartsWith("\"##", StringComparison.Ordinal)) GlobalTemps.GetOrCreateValue(c).Add(s[2].Text);
             long affected = -1;
             if (createdTable != null) affected = (long)Scalar(c, "SELECT COUNT(*) FROM " + createdTable, null);
             else if (s[0].Is("INSERT") || s[0].Is("UPDATE") || s[0].Is("DELETE")) affected = (long)Scalar(c, "SELECT changes()", null);
             if (affected >= 0) result.Affected = Math.Max(result.Affected, 0) + (int)affected;
+        }
+
+        /// <summary>SELECT ... INTO t: 按各列在 SQL Server 里的类型建表 t (文本列不区分大小写), 返回把行写入 t 的 INSERT ... SELECT</summary>
+        private static string CreateInto(SqliteConnection c, string table, string select, List<Node> s, Dictionary<string, object> vars)
+        {
+            List<string> columns = new List<string>();
+            using (SqliteCommand cmd = Command(c, select, s, vars))
+            using (SqliteDataReader reader = cmd.ExecuteReader())
+            {
+                string[] types = ColumnTypes(c, reader, s, vars);
+                for (int i = 0; i < types.Length; i++) columns.Add("[" + reader.GetName(i) + "] " + (types[i].Length > 0 ? types[i] : "COLLATE NOCASE"));
+            }
+            ExecuteStatement(c, TSqlTranslator.Parse("CREATE TABLE " + table + " (" + string.Join(", ", columns) + ")"), vars, new BatchResult());
+            return "INSERT INTO " + table + " " + select;
+        }
+
+        /// <summary>
+        /// SQL Server 写入数字列时转成列的类型: '' 存为 0, 小数按列的小数位数四舍五入。
+        /// SQLite 没有这一步, 由表上的触发器补上 (ALTER TABLE 前先删去, 之后按新的列重建)
+        /// </summary>
+        private static void StoreTriggers(SqliteConnection c, string table, bool create)
+        {
+            string name = table.Trim('"');
+            foreach (string e in new[] { "INSERT", "UPDATE" }) Scalar(c, "DROP TRIGGER IF EXISTS \"" + name + "__" + e + "\"", null);
+            if (!create) return;
+            List<string> when = new List<string>();
+            List<string> set = new List<string>();
+            using (SqliteCommand cmd = c.CreateCommand())
+            {
+                cmd.CommandText = "SELECT name, type FROM pragma_table_info(@t)";
+                cmd.Parameters.AddWithValue("@t", name);
+                using (SqliteDataReader reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        string column = "\"" + reader.GetString(0) + "\"";
+                        string type = reader.GetString(1).ToUpperInvariant();
+                        string condition, value;
+                        if (type.Contains("INT"))
+                        {
+                            condition = "{0} = ''";
+                            value = "0";
+                        }
+                        else if (type.StartsWith("DEC", StringComparison.Ordinal) || type.StartsWith("NUMERIC", StringComparison.Ordinal))
+                        {
+                            int comma = type.IndexOf(',');
+                            string scale = comma < 0 ? "0" : type.Substring(comma + 1).Trim(')', ' ');
+                            condition = "typeof({0}) = 'real' AND {0} <> round({0}, " + scale + ")";
+                            value = "round({0}, " + scale + ")";
+                        }
+                        else continue;
+                        when.Add(string.Format(condition, "NEW." + column));
+                        set.Add(column + " = CASE WHEN " + string.Format(condition, column) + " THEN " + string.Format(value, column) + " ELSE " + column + " END");
+                    }
+                }
+            }
+            if (set.Count == 0) return;
+            foreach (string e in new[] { "INSERT", "UPDATE" })
+            {
+                Scalar(c, "CREATE TRIGGER \"" + name + "__" + e + "\" AFTER " + e + " ON \"" + name + "\" WHEN " + string.Join(" OR ", when)
+                    + " BEGIN UPDATE \"" + name + "\" SET " + string.Join(", ", set) + " WHERE rowid = NEW.rowid; END", null);
+            }
         }
 
         /// <summary>SELECT @a = x, @b = y FROM ... : 取最后一行的值</summary>
@@ -323,6 +389,8 @@ namespace System.Data.SqlClient
         public static object ToSqliteValue(object value, DbType? dbType)
         {
             if (value == null || value is DBNull) return DBNull.Value;
+            if (value is string text && (dbType == DbType.DateTime || dbType == DbType.Date || dbType == DbType.DateTime2))
+                value = DateTime.Parse(text, CultureInfo.InvariantCulture);
             if (value is DateTime time) return time.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
             if (dbType == DbType.AnsiString || dbType == DbType.String || dbType == DbType.AnsiStringFixedLength || dbType == DbType.StringFixedLength)
                 return Convert.ToString(value, CultureInfo.InvariantCulture);
@@ -333,12 +401,10 @@ namespace System.Data.SqlClient
             return value;
         }
 
-        /// <summary>读出一个结果集; 列的类型取自声明类型, 没有时按值推断 (整数为 int)</summary>
-        private static DataTable ToTable(SqliteDataReader reader)
+        /// <summary>读出一个结果集; 列的类型取自 ColumnTypes, 没有时按值推断 (整数为 int)</summary>
+        private static DataTable ToTable(SqliteDataReader reader, string[] declared)
         {
             int count = reader.FieldCount;
-            string[] declared = new string[count];
-            for (int i = 0; i < count; i++) declared[i] = DeclaredType(reader, i);
             List<object[]> rows = new List<object[]>();
             while (reader.Read())
             {
@@ -350,7 +416,7 @@ namespace System.Data.SqlClient
             DataTable table = new DataTable();
             for (int i = 0; i < count; i++)
             {
-                Type type = TypeOf(declared[i], rows.Select(r => r[i]).Where(v => !(v is DBNull)).ToList());
+                Type type = TypeOf(declared[i].ToUpperInvariant(), rows.Select(r => r[i]).Where(v => !(v is DBNull)).ToList());
                 string name = reader.GetName(i);
                 string unique = name;
                 for (int n = 1; table.Columns.Contains(unique); n++) unique = name + n;
@@ -368,16 +434,73 @@ namespace System.Data.SqlClient
             return table;
         }
 
-        private static string DeclaredType(SqliteDataReader reader, int ordinal)
+        /// <summary>
+        /// 结果集各列在 SQL Server 里的类型: 取自表列的用该列的声明类型; 计算列用 CAST/CONVERT 的目标类型,
+        /// 否则用它由之算出的列中优先级最高的数字、bit 或日期类型; 都没有时为空 (按值推断)
+        /// </summary>
+        private static string[] ColumnTypes(SqliteConnection c, SqliteDataReader reader, List<Node> statement, Dictionary<string, object> vars)
         {
-            try
+            string[] types = Origins(c, reader);
+            List<List<Node>> items = TSqlTranslator.SelectItems(statement, out List<Node> from);
+            if (items == null || items.Count != types.Length) return types;
+            for (int i = 0; i < types.Length; i++)
             {
-                return reader.GetDataTypeName(ordinal).ToUpperInvariant();
+                if (types[i].Length > 0) continue;
+                List<string> sourceTypes = new List<string>();
+                List<List<Node>> probes = new List<List<Node>>();
+                TSqlTranslator.Sources(items[i], from, sourceTypes, probes);
+                if (items[i].Count == 2 && items[i][0].Is("CAST"))
+                {
+                    types[i] = sourceTypes[0];
+                    continue;
+                }
+                foreach (List<Node> probe in probes)
+                {
+                    try
+                    {
+                        using (SqliteCommand cmd = Command(c, TSqlTranslator.Emit(probe), probe, vars))
+                        using (SqliteDataReader source = cmd.ExecuteReader())
+                        {
+                            sourceTypes.Add(Origins(c, source)[0]);
+                        }
+                    }
+                    catch (SqliteException)
+                    {
+                        // 找不到来源列: 按值推断
+                    }
+                }
+                foreach (string type in sourceTypes)
+                {
+                    if (Rank(type) > Rank(types[i])) types[i] = type;
+                }
             }
-            catch (InvalidOperationException)
+            return types;
+        }
+
+        /// <summary>结果集各列取自的表列的声明类型 (计算列为空)</summary>
+        private static string[] Origins(SqliteConnection c, SqliteDataReader reader)
+        {
+            DataTable schema = reader.GetSchemaTable();
+            string[] types = new string[reader.FieldCount];
+            for (int i = 0; i < types.Length; i++)
             {
-                return string.Empty;
+                DataRow row = schema.Rows[i];
+                Dictionary<string, object> p = new Dictionary<string, object> { { "t", row["BaseTableName"] }, { "n", row["BaseColumnName"] } };
+                types[i] = row["BaseTableName"] is string ? Convert.ToString(Scalar(c, "SELECT type FROM pragma_table_info(@t) WHERE name = @n COLLATE NOCASE", p)) : string.Empty;
             }
+            return types;
+        }
+
+        /// <summary>SQL Server 的类型优先级 (只排数字、bit 与日期; 其余为 0)</summary>
+        private static int Rank(string type)
+        {
+            type = type.ToUpperInvariant();
+            if (type.Contains("DATE") || type.Contains("TIME")) return 6;
+            if (type.Contains("FLOAT") || type.Contains("REAL")) return 5;
+            if (type.StartsWith("DEC", StringComparison.Ordinal) || type.StartsWith("NUMERIC", StringComparison.Ordinal)) return 4;
+            if (type.Contains("BIGINT")) return 3;
+            if (type.Contains("INT")) return 2;
+            return type.Contains("BIT") ? 1 : 0;
         }
 
         private static Type TypeOf(string declared, List<object> values)

@@ -1,6 +1,6 @@
 // 替身 (stand-in) 的一部分: 把 DAL 与 schema 发出的 T-SQL 语句改写成 SQLite 能执行的 SQL。
 // 先分词并按括号建树, 再逐层改写: ISNULL/GETDATE/CONVERT/WITH(NOLOCK)/TOP/字符串与数字的 +,
-// 以及 SELECT ... INTO、UPDATE ... FROM、DELETE a FROM ... 这些 SQLite 没有的语句形式。
+// 以及 SELECT ... INTO、UPDATE ... FROM、DELETE a FROM ... 这些 SQLite 没有的语句形式; 并找出计算列由之算出的列或 CAST 类型。
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -214,9 +214,12 @@ namespace System.Data.SqlClient
                     n.RemoveAt(i + 1);
                     n[i] = new Node(TokKind.Raw, "datetime('now','localtime')");
                 }
-                else if (node.Is("ISNULL"))
+                else if (node.Is("ISNULL") && next != null && next.Kind == TokKind.Group)
                 {
+                    // ISNULL 的结果与 SQL Server 默认排序规则一样不区分大小写
                     node.Text = "IFNULL";
+                    n[i] = new Node(TokKind.Group, null, new List<Node> { node, next, new Node(TokKind.Word, "COLLATE"), new Node(TokKind.Word, "NOCASE") });
+                    n.RemoveAt(i + 1);
                 }
                 else if (node.Is("STRING_AGG"))
                 {
@@ -403,6 +406,100 @@ namespace System.Data.SqlClient
 
         #endregion
 
+        #region 结果列的来源
+
+        private static readonly HashSet<string> ClauseEnds = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "FROM", "WHERE", "GROUP", "HAVING", "ORDER", "UNION", "EXCEPT", "INTERSECT", "LIMIT",
+        };
+
+        /// <summary>改写后的 (子)查询的 SELECT 列表各项 (去掉别名) 与它的 FROM 子句 (不含 WHERE 及其后); 不是 SELECT 时为 null</summary>
+        public static List<List<Node>> SelectItems(List<Node> q, out List<Node> from)
+        {
+            from = null;
+            if (q.Count == 0 || !q[0].Is("SELECT")) return null;
+            int first = q.Count > 1 && q[1].Is("DISTINCT") ? 2 : 1;
+            int end = q.FindIndex(first, x => x.Kind == TokKind.Word && ClauseEnds.Contains(x.Text));
+            if (end < 0) end = q.Count;
+            if (end < q.Count && q[end].Is("FROM"))
+            {
+                int stop = q.FindIndex(end + 1, x => x.Kind == TokKind.Word && ClauseEnds.Contains(x.Text));
+                from = q.GetRange(end, (stop < 0 ? q.Count : stop) - end);
+            }
+            List<List<Node>> items = SplitComma(q.GetRange(first, end - first));
+            foreach (List<Node> item in items)
+            {
+                int n = item.Count;
+                if (n >= 2 && IsName(item[n - 1]) && (item[n - 2].Is("AS") || IsOperandEnd(item[n - 2])))
+                    item.RemoveRange(item[n - 2].Is("AS") ? n - 2 : n - 1, item[n - 2].Is("AS") ? 2 : 1);
+            }
+            return items;
+        }
+
+        /// <summary>结果与参数同类型的函数 (+ 已改写成 tsql_add)</summary>
+        private static readonly HashSet<string> SameTypeFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "IFNULL", "COALESCE", "SUM", "MAX", "MIN", "ABS", "ROUND", "tsql_add",
+        };
+
+        /// <summary>
+        /// 计算列由之算出的来源: CAST 的目标类型, 或取某一列的探查语句 (SELECT 列 FROM ... LIMIT 0)。
+        /// 走进 ISNULL/SUM 等的参数、CASE 的结果分支、括号与标量子查询; 其他函数、OVER 与 CASE 的条件不算
+        /// </summary>
+        public static void Sources(List<Node> e, List<Node> from, List<string> casts, List<List<Node>> probes)
+        {
+            for (int k = 0; k < e.Count; k++)
+            {
+                Node x = e[k];
+                Node next = k + 1 < e.Count ? e[k + 1] : null;
+                if (x.Is("CASE"))
+                {
+                    List<Node> branch = new List<Node>();
+                    bool value = false;
+                    for (int depth = 0; k < e.Count; k++)
+                    {
+                        if (e[k].Is("CASE") && ++depth == 1) continue;
+                        if (e[k].Is("END") && --depth == 0) break;
+                        if (depth == 1 && (e[k].Is("WHEN") || e[k].Is("THEN") || e[k].Is("ELSE")))
+                        {
+                            if (value) Sources(branch, from, casts, probes);
+                            branch = new List<Node>();
+                            value = !e[k].Is("WHEN");
+                            continue;
+                        }
+                        branch.Add(e[k]);
+                    }
+                    if (value) Sources(branch, from, casts, probes);
+                }
+                else if (x.Kind == TokKind.Group)
+                {
+                    List<List<Node>> items = SelectItems(x.Kids, out List<Node> inner);
+                    if (items == null) Sources(x.Kids, from, casts, probes);
+                    else if (items.Count == 1) Sources(items[0], inner, casts, probes);
+                }
+                else if (x.Is("COLLATE") || x.Is("OVER") || (IsName(x) && next != null && next.Kind == TokKind.Group))
+                {
+                    if (x.Is("CAST")) casts.Add(Emit(next.Kids.Skip(next.Kids.FindLastIndex(a => a.Is("AS")) + 1)));
+                    else if (SameTypeFunctions.Contains(x.Text)) Sources(next.Kids, from, casts, probes);
+                    k++;
+                }
+                else if (IsName(x) && from != null)
+                {
+                    int m = k;
+                    while (m + 2 < e.Count && e[m + 1].IsSym(".") && IsName(e[m + 2])) m += 2;
+                    List<Node> probe = new List<Node> { new Node(TokKind.Word, "SELECT") };
+                    probe.AddRange(e.GetRange(k, m - k + 1));
+                    probe.AddRange(from);
+                    probe.Add(new Node(TokKind.Word, "LIMIT"));
+                    probe.Add(new Node(TokKind.Num, "0"));
+                    probes.Add(probe);
+                    k = m;
+                }
+            }
+        }
+
+        #endregion
+
         #region 语句改写
 
         /// <summary>把一条 T-SQL 语句译成 SQLite 的 SQL</summary>
@@ -415,10 +512,9 @@ namespace System.Data.SqlClient
                 int into = n.FindIndex(x => x.Is("INTO"));
                 if (into > 0 && into + 1 < n.Count)
                 {
-                    Node table = n[into + 1];
-                    createdTable = table.Text;
+                    // SELECT ... INTO: 表由 TSqlEngine 按各列的类型建好, 这里只留下 SELECT
+                    createdTable = n[into + 1].Text;
                     n.RemoveRange(into, 2);
-                    n.InsertRange(0, new[] { new Node(TokKind.Word, "CREATE"), new Node(TokKind.Word, "TABLE"), table, new Node(TokKind.Word, "AS") });
                 }
             }
             else if (n[0].Is("UPDATE"))
