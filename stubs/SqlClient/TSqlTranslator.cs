@@ -286,9 +286,7 @@ namespace System.Data.SqlClient
             int first = k[1].Is("DISTINCT") ? 2 : 1;
             List<List<Node>> items = SplitComma(k.GetRange(first, from - first));
             if (items.Count != 1) return k;
-            List<Node> item = items[0];
-            if (item.Count > 2 && IsName(item[item.Count - 1]) && (item[item.Count - 2].Is("AS") || IsOperandEnd(item[item.Count - 2])))
-                item = item.GetRange(0, item[item.Count - 2].Is("AS") ? item.Count - 2 : item.Count - 1);
+            List<Node> item = WithoutAlias(items[0]);
             int limit = k.FindIndex(order, x => x.Is("LIMIT"));
             int end = limit < 0 ? k.Count : limit;
 
@@ -426,14 +424,15 @@ namespace System.Data.SqlClient
                 int stop = q.FindIndex(end + 1, x => x.Kind == TokKind.Word && ClauseEnds.Contains(x.Text));
                 from = q.GetRange(end, (stop < 0 ? q.Count : stop) - end);
             }
-            List<List<Node>> items = SplitComma(q.GetRange(first, end - first));
-            foreach (List<Node> item in items)
-            {
-                int n = item.Count;
-                if (n >= 2 && IsName(item[n - 1]) && (item[n - 2].Is("AS") || IsOperandEnd(item[n - 2])))
-                    item.RemoveRange(item[n - 2].Is("AS") ? n - 2 : n - 1, item[n - 2].Is("AS") ? 2 : 1);
-            }
-            return items;
+            return SplitComma(q.GetRange(first, end - first)).Select(WithoutAlias).ToList();
+        }
+
+        /// <summary>SELECT 列表的一项去掉别名 (x AS a 或 x a)</summary>
+        private static List<Node> WithoutAlias(List<Node> item)
+        {
+            int n = item.Count;
+            if (n < 2 || !IsName(item[n - 1]) || !(item[n - 2].Is("AS") || IsOperandEnd(item[n - 2]))) return item;
+            return item.GetRange(0, item[n - 2].Is("AS") ? n - 2 : n - 1);
         }
 
         /// <summary>结果与参数同类型的函数 (+ 已改写成 tsql_add)</summary>
