@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Torvoza.Kingshop.NewDal;
 
 // 示例: 新建 EOMS 数据库文件, 载入 schema, 为一个订单存电子面单, 读回它, 再取出取消它所需的数据
+// 它跑在 stubs/ 的 SQL Server 替身上: 连接字符串的 Data Source 是 SQLite 数据库文件, 不是服务器名
 string file = Path.Combine(Path.GetTempPath(), "eoms-example.db");
 File.Delete(file);
 Environment.SetEnvironmentVariable("EOMS_CONNECTION", "Data Source=" + file);
