@@ -281,7 +281,7 @@ namespace Torvoza.Kingshop.NewDal
                         {
                             cmd.Connection = conn;
                             db.AddInParameter(cmd, "OrderNO", DbType.AnsiString, OrderNO);
-                            RowNum = UstomConvert.ToInt32<object>(Tool.ExecuteScalarForLog(cmd), 0) + 1;
+                            RowNum = CustomConvert.ToInt32<object>(Tool.ExecuteScalarForLog(cmd), 0) + 1;
 
                         }
                     }

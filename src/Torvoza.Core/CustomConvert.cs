@@ -3,7 +3,7 @@ namespace Torvoza.Core
     /// <summary>
     /// 自定义转换
     /// </summary>
-    public static class UstomConvert
+    public static class CustomConvert
     {
         /// <summary>
         /// 转成整数, 转不了时得默认值
