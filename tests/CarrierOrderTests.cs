@@ -42,7 +42,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job9_SelectByOrderID_GivesAreaCodesTemplateAndOptions()
+        public void SelectByOrderID_GivesAreaCodesTemplateAndOptions()
         {
             Sql("INSERT INTO KS2_RetailOrder (RetailOrderID, EOrderID, MergeRetailOrderID) VALUES ('R1a', 'E1a', 'R1'), ('R1b', 'E1b', 'R1')");
             DataTable dt = Dal.SelectByOrderID(Orders("R1", "R2"));
@@ -72,7 +72,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job9_SelectByOrderID_FollowsTheColumnsTheTableHas()
+        public void SelectByOrderID_FollowsTheColumnsTheTableHas()
         {
             Sql("ALTER TABLE KS2_RetailOrder DROP COLUMN IsInsurance");
             Sql("ALTER TABLE KS2_Logistics DROP COLUMN SFExpressType");
@@ -84,7 +84,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job9_SenderRule_WarehouseOrShopWhenOptionSet()
+        public void SenderRule_WarehouseOrShopWhenOptionSet()
         {
             Assert.Equal("卖家|131", Sender(Dal.SelectByOrderID(Orders("R1")).Rows[0]));
 
@@ -100,7 +100,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job9_SenderRule_SystemOptionFollowsDelivery()
+        public void SenderRule_SystemOptionFollowsDelivery()
         {
             Sql("INSERT INTO Options ([Name], [Data]) VALUES ('KS_PrintSellerInfoFollowDelivery', '1')");
             Assert.Equal("王仓|0571-1", Sender(Dal.DHLSelectByOrderID(Orders("R1")).Tables[0].Rows[0]));
@@ -113,7 +113,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job9_SFSelect_UnitedStoreOption()
+        public void SFSelect_UnitedStoreOption()
         {
             Sql("INSERT INTO ChannelOptions (OptionType, [Name], ChannelID, [Data]) VALUES ('Warehouse', 'Ware_SFUnitedStoreSenderOrgCode', 'W01', 'ORG-W'), ('Customer', 'Cust_SFUnitedStoreSenderOrgCode', 'C01', 'ORG-C')");
             Sql("INSERT INTO KS2_BaseData (ModuleName, Code, Name) VALUES ('KS_SFERPCODE', 'SFERPCODE', 'ERP9')");
@@ -140,7 +140,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job9_JDPddDhl_OrderData()
+        public void JDPddDhl_OrderData()
         {
             DataTable jd = Dal.JDSelectByOrderID(Orders("R1", "R2"));
             DataRow r1 = jd.Select("RetailOrderID = 'R1'").Single();
@@ -164,7 +164,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job9_SelectExpressInfoByOrderID_ReadsTempTableOnAnotherConnection()
+        public void SelectExpressInfoByOrderID_ReadsTempTableOnAnotherConnection()
         {
             Dal.Save("R1", "ZT1", "", "", "", "", "", "", "", "", "S09", "ZTO");
             DataRow row = Dal.SelectExpressInfoByOrderID(Orders("R1")).Rows.Cast<DataRow>().Single();
@@ -179,7 +179,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job9_SelectByPickingID_AndOtherETypeOptions()
+        public void SelectByPickingID_AndOtherETypeOptions()
         {
             Sql("INSERT INTO KS2_PickingOrders (PickingID, RetailOrderID) VALUES ('PK1', 'R1')");
             DataRow picking = Dal.SelectByPickingID("PK1").Rows.Cast<DataRow>().Single();
@@ -207,7 +207,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         [InlineData("0", 9)]
         [InlineData("1", 5)]
         [InlineData("2", 3)]
-        public void Job14_GetSortingGoods_LocationPerUseMode(string mode, int rows)
+        public void GetSortingGoods_LocationPerUseMode(string mode, int rows)
         {
             Sql(@"INSERT INTO KS2_RetailOrderGoods (RetailOrderID, Goods_No, ColorID, Size, BarCode, Quantity) VALUES
                     ('R1', 'G1', 'RD', 'M', 'G1RDM', 1), ('R1', 'G1', 'RD', 'L', 'G1RDL', 1), ('R1', 'G1', 'BL', 'M', 'G1BLM', 2)
@@ -230,7 +230,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job14_GetSortingGoods_UsesLocation2WhenTableExists()
+        public void GetSortingGoods_UsesLocation2WhenTableExists()
         {
             Sql(@"CREATE TABLE Location2 (Warehouse_No VARCHAR(50), Goods_No VARCHAR(50), ColorId VARCHAR(20), Size VARCHAR(20), Location VARCHAR(50), Location2 VARCHAR(50))
                 INSERT INTO KS2_RetailOrderGoods (RetailOrderID, Goods_No, ColorID, Size, BarCode, Quantity) VALUES ('R1', 'G1', 'RD', 'M', 'X1', 1), ('R1', 'G2', 'RD', 'M', 'X2', 1)
@@ -242,7 +242,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job15_GetOriginalRetailOrderForExchange_WithAndWithoutBarcode()
+        public void GetOriginalRetailOrderForExchange_WithAndWithoutBarcode()
         {
             Sql(@"UPDATE KS2_RetailOrder SET MergeRetailOrderID = 'M2' WHERE RetailOrderID = 'R2'
                 INSERT INTO KS2_RetailOrderGoods (RetailOrderID, Goods_No, BarCode, Quantity) VALUES ('R2', 'G2', 'BC2', 1)

@@ -29,7 +29,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job10_GetCaiNiaoPrintParameter_AccountFromChannelOption()
+        public void GetCaiNiaoPrintParameter_AccountFromChannelOption()
         {
             Dal.Save("R1", "ZT1", "SA", "", "PC", "BC", "BN", "PK", "PN", "PD1", "S01", "ZTO");
             Sql("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES ('S01', 'KS2_EExpressNo', 'S02'), ('S01', 'KS2_PddNo', 'S03')");
@@ -60,7 +60,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job10_DocumentPrintParameters_AccountOfEachSeller()
+        public void DocumentPrintParameters_AccountOfEachSeller()
         {
             Documents();
             Sql("INSERT INTO KS2_Options (KSCustomer_ID, [Key], [Data]) VALUES ('S01', 'KS2_EExpressNo', 'S02') INSERT INTO Delivery (DeliveryID) VALUES ('D3')");
@@ -86,7 +86,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job10_GetWeixinVideoShopPrintParameter()
+        public void GetWeixinVideoShopPrintParameter()
         {
             Dal.Save("R1", "ZT1", "SA", "", "PC", "BC", "BN", "PK", "PN", "PD1", "S01", "ZTO-CN", "", "EW1");
             Sql("INSERT INTO KS2_ExpressEBillTemplate (CpCode, TemplateID, TemplateUrl, EExpressType, TemplateType, KSCustomer_ID) VALUES ('ZTO-CN', 'T9', 'http://t/own', 0, 0, 'S01')");
@@ -98,7 +98,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job11_GetExpressEBillPrintData_WaybillAndTemplateChoice()
+        public void GetExpressEBillPrintData_WaybillAndTemplateChoice()
         {
             Dal.Save("R1", "ZT1", "", "", "", "", "", "", "", "PD1", "S01", "ZTO");
             Dal.Save("R2", "ZT2", "", "", "", "", "", "", "", "PD2", "S01", "JD");
@@ -123,7 +123,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job11_DocumentPrintData_FromPrintingLog()
+        public void DocumentPrintData_FromPrintingLog()
         {
             Documents();
             Sql("UPDATE Delivery SET ExpressNo = 'OWN1' WHERE DeliveryID = 'D1' INSERT INTO KS2_ExpressPrintSetting (LogisticsID, EExpressType, TemplateType, CustomAreaTemplateID) VALUES ('ZTO', 2, 0, 'CA9')");
@@ -147,7 +147,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job12_WarehouseDocumentsPrintingBaseData()
+        public void WarehouseDocumentsPrintingBaseData()
         {
             Documents();
             Sql(@"INSERT INTO SortingGoods (SortingID, Goods_No, Quantity, UnitPrice) VALUES ('SO1', 'G1', 2, 10), ('SO1', 'G2', 1, 5.5)
@@ -176,7 +176,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job12_ReturnAndTransferPrintingBaseData()
+        public void ReturnAndTransferPrintingBaseData()
         {
             Sql(@"INSERT INTO Supply (Supply_No, Supply_Abv) VALUES ('SP1', N'供应商')
                 INSERT INTO SupplyAddress (Supply_No, AddressID, Address, Consigner, Mobile) VALUES ('SP1', '1', N'广东深圳南山区工业路7号', N'周供', '136')
@@ -202,7 +202,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job13_SaveGetDeleteCopyDocumentPrintingLog()
+        public void SaveGetDeleteCopyDocumentPrintingLog()
         {
             Dal.Save("SO1", "ZT1", "", "", "", "", "", "", "", "SAVED", "S01", "ZTO");
             Assert.True(Dal.SaveDocumentPrintingLog("SO1", 3, "S01", "ZTO", "EX1", "1", "ZTO", "req", "res", "GIVEN"));

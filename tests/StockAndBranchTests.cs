@@ -38,7 +38,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job1_SaveFindDelete_StockBindings()
+        public void SaveFindDelete_StockBindings()
         {
             Bind("W01", 2, "", "S01", "B02", 1);
             Bind("C01", 1, "", "S01", "B02", 1);
@@ -65,7 +65,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job1_Find_FiltersByStockAndByBranch()
+        public void Find_FiltersByStockAndByBranch()
         {
             Bind("W01", 2, "", "S01", "B01", 1);
             Bind("C01", 1, "", "S01", "B02", 1);
@@ -82,7 +82,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job2_SelectDeliveryAddress_TakesLogisticsBindingFirst()
+        public void SelectDeliveryAddress_TakesLogisticsBindingFirst()
         {
             Bind("W01", 2, "", "S01", "B02", 1);
             Bind("W01", 2, "ZTO", "S01", "B01", 1);
@@ -108,7 +108,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job2_SelectDeliveryAddress_SixArguments_FallsBackToAnotherSeller()
+        public void SelectDeliveryAddress_SixArguments_FallsBackToAnotherSeller()
         {
             Bind("W01", 2, "ZTO", "S01", "B01", 1);
 
@@ -123,7 +123,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job2_GetAddressByBranchCode_AndLocalAddressSetting()
+        public void GetAddressByBranchCode_AndLocalAddressSetting()
         {
             DataRow address = Dal.GetAddressByBranchCode("B02").Rows.Cast<DataRow>().Single();
             Assert.Equal("广东省", address["Provice"]);
@@ -137,7 +137,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job2_GetRetailOrderSenderAddress_FromSortingWarehouseElseShop()
+        public void GetRetailOrderSenderAddress_FromSortingWarehouseElseShop()
         {
             Sql(@"INSERT INTO KS2_RetailOrder (RetailOrderID, KSCustomer_ID, Warehouse_No, Customer_id) VALUES ('R1', 'S01', 'W01', 'C01'), ('R2', 'S01', NULL, 'C01')
                 INSERT INTO Sorting (SortingID, RetailOrderID, Warehouse_No) VALUES ('SO1', 'R1', 'W01')");
@@ -158,7 +158,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job3_GetWaybillBranchAndAddress_GivesEmptyTablesWithColumns()
+        public void GetWaybillBranchAndAddress_GivesEmptyTablesWithColumns()
         {
             DataSet ds = Dal.GetWaybillBranchAndAddress();
             Assert.Empty(ds.Tables["KS2_WaybillBranch"].Rows);
@@ -180,7 +180,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job3_SaveWaybillBranchAndAddress_OneCpCodeReplacesOnlyItsRows()
+        public void SaveWaybillBranchAndAddress_OneCpCodeReplacesOnlyItsRows()
         {
             Sql("INSERT INTO KS2_WaybillBranch (KSCustomer_ID, CpCode, BranchCode, BranchName) VALUES ('S01', 'YTO', 'Y01', N'圆通网点')");
 
@@ -193,7 +193,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job3_SaveForNotBranchCode_KeepsSavedBranchCodeOfSameAddress()
+        public void SaveForNotBranchCode_KeepsSavedBranchCodeOfSameAddress()
         {
             Dal.SaveWaybillBranchAndAddressForNotBranchCode(BranchData("S01", "ZTO/NEW1/文三路1号", "ZTO/NEW2/另一条路"));
 
@@ -204,7 +204,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job3_SaveByKSCustomerID_ReplacesAllRowsOfSeller()
+        public void SaveByKSCustomerID_ReplacesAllRowsOfSeller()
         {
             Sql("INSERT INTO KS2_WaybillBranch (KSCustomer_ID, CpCode, BranchCode) VALUES ('S02', 'ZTO', 'X01')");
             Dal.SaveWaybillBranchAndAddressByKSCustomer_ID(BranchData("S01", "STO/T01/一号"));
@@ -215,7 +215,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job4_GetExpressEBillData_StocksFromRights()
+        public void GetExpressEBillData_StocksFromRights()
         {
             Sql(@"INSERT INTO Customer (Customer_ID, Abbrev) VALUES ('C02', N'二店')
                 INSERT INTO Warehouse (Warehouse_No, Warehouse_Na) VALUES ('W02', N'二仓')
@@ -237,7 +237,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job4_GetLogisticsCpCode_ETypeCodeBeforeOwn()
+        public void GetLogisticsCpCode_ETypeCodeBeforeOwn()
         {
             Sql("INSERT INTO KS2_LogisticsEExpressAdd (LogisticsID, EExpressType, CpCode) VALUES ('ZTO', 2, 'ZTO-JD'), ('YTO', 2, 'YTO-JD'), ('YTO', 1, '')");
 
@@ -249,7 +249,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job4_SaveExpressEBillTemplate_SkipsTemplatesAlreadyThere()
+        public void SaveExpressEBillTemplate_SkipsTemplatesAlreadyThere()
         {
             Sql("INSERT INTO KS2_ExpressEBillTemplate (CpCode, TemplateID, TemplateName, EExpressType, KSCustomer_ID) VALUES ('ZTO', 'T1', N'中通一联', 1, NULL)");
             DataTable templates = Table("T", "CpCode, TemplateID, TemplateName, TemplateUrl, EExpressType, TemplateType, KSCustomer_ID",

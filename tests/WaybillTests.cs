@@ -28,7 +28,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job5_SaveThenJob6_LookUpByOrderAndExpressNo()
+        public void SaveThenLookUpByOrderAndExpressNo()
         {
             Dal.Save("R1", "ZT001", "杭州 西湖", "", "{cfg}", "B01", "西湖网点", "P01", "杭州集包", "{print}", "S01", "ZTO", "PRD", "EW1");
 
@@ -48,7 +48,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job5_SaveOverloads_StoreTheColumnsTheyName()
+        public void SaveOverloads_StoreTheColumnsTheyName()
         {
             Dal.Save("O4", "W4", "SA4", "F4");
             Dal.Save("O7", "W7", "SA7", "F7", "PC7", "BC7", "BN7");
@@ -70,7 +70,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job5_SaveBatch_FindsOrdersThroughSortingAndSkipsSavedOnes()
+        public void SaveBatch_FindsOrdersThroughSortingAndSkipsSavedOnes()
         {
             Dal.Save("R2", "OLD2", "", "");
             Dal.SaveBatch(Set(Table("T", "SortingID, ExpressNo", Row("SO1", "JD1"), Row("SO2", "JD2"))));
@@ -85,7 +85,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job5_SaveJD_NeedsRowsAndTakesShouldPayWhenGiven()
+        public void SaveJD_NeedsRowsAndTakesShouldPayWhenGiven()
         {
             Exception ex = Assert.Throws<Exception>(() => Dal.SaveJD(new DataTable()));
             Assert.Equal("SaveJD(DataTable dt),dt为null", ex.Message);
@@ -102,7 +102,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job5_SaveFromDataTables_SubDetailAndPickingLog()
+        public void SaveFromDataTables_SubDetailAndPickingLog()
         {
             string columns = "RetailOrderID, WaybillCode, ShortAddress, Feature, PrintConfig, ShippingBranchCode, ShippingBranchName, PackageCenterCode, PackageCenterName, PrintData, KSCustomer_ID";
             Dal.SaveEWayBillFromDataTable(Table("T", columns, Row("R1", "A1", "SA", "F", "PC", "BC", "BN", "PK", "PN", "PD1", "S01"), Row("R2", "A2", "SA", "F", "PC", "BC", "BN", "PK", "PN", "PD2", "S01")));
@@ -129,7 +129,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job6_LookUpByRetailOrderAndSortingTables()
+        public void LookUpByRetailOrderAndSortingTables()
         {
             Dal.Save("R1", "ZT1", "", "");
             Dal.Save("R2", "ZT2", "", "");
@@ -144,7 +144,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job7_CancelByOrderID_LeavesOutJDAndSFAPI()
+        public void CancelByOrderID_LeavesOutJDAndSFAPI()
         {
             Dal.Save("R2", "ZT2", "SA", "", "PC", "BC", "BN", "", "", "PD2", "S01", "ZTO-PDD");
             Dal.Save("R1", "JD1", "", "JD");
@@ -163,7 +163,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job7_DeleteRetailOrderExpressData_RemovesAndLogs()
+        public void DeleteRetailOrderExpressData_RemovesAndLogs()
         {
             Dal.Save("R1", "ZT1", "", "");
             Dal.Save("R2", "ZT2", "", "");
@@ -176,7 +176,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job7_CancelOrderExpressNo_SortingKeepsPrintFlag()
+        public void CancelOrderExpressNo_SortingKeepsPrintFlag()
         {
             Sql(@"UPDATE Sorting SET ExpressNo = 'X1', IsPrintExpress = 1
                 INSERT INTO Delivery (DeliveryID, SortingID, ExpressNo, IsPrintExpress) VALUES ('D1', 'SO1', 'X1', 1), ('D2', 'SO2', 'X2', 1), ('D3', 'D1', 'X3', 1)");
@@ -193,7 +193,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job8_UpdateExpressTypeAndInfoByRetailOrderId()
+        public void UpdateExpressTypeAndInfoByRetailOrderId()
         {
             Dal.UpdateExpressTypebyRetailOrderId("R1", "B");
             Assert.Equal("B", Query("SELECT ExpressType FROM KS2_RetailOrder WHERE RetailOrderID = 'R1'").Rows[0][0]);
@@ -213,7 +213,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         [InlineData(EConst.DocumentTypeVal.PuReturn, "PuReturn", "PuReturnID")]
         [InlineData(EConst.DocumentTypeVal.ShopToutUnReceive, "ShopTOut", "ShopToutID")]
         [InlineData(EConst.DocumentTypeVal.DealeReturn, "DealeReturn", "DealereturnID")]
-        public void Job8_UpdateExpressInfo_WritesPrintingLogOntoDocument(EConst.DocumentTypeVal type, string table, string idName)
+        public void UpdateExpressInfo_WritesPrintingLogOntoDocument(EConst.DocumentTypeVal type, string table, string idName)
         {
             Sql(string.Format("INSERT INTO [{0}] ([{1}]) VALUES ('DOC1'), ('DOC2')", table, idName));
             Sql(string.Format("INSERT INTO DocumentPrintingLog (OrderNO, OrderType, ExpressNo, LogisticsId) VALUES ('DOC1', {0}, 'EX1', 'ZTO'), ('DOC1', 9, 'EX9', 'JDL'), ('DOC2', 99, 'EX99', 'JDL')", (int)type));
@@ -227,7 +227,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job16_UpdateJDID_MatchesNamesEitherWay()
+        public void UpdateJDID_MatchesNamesEitherWay()
         {
             int touched = Dal.UpdateJDID(Table("T", "areaId, areaName, level", Row("15", "浙江", 1), Row("1213", "杭州", 2), Row("3344", "南山区", 3), Row("99", "广东省", 2)));
 
@@ -238,7 +238,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job17_ExecuteSqlString_ReturnsRowsTouched()
+        public void ExecuteSqlString_ReturnsRowsTouched()
         {
             Assert.Equal(3, Sql("UPDATE KS2_RetailOrder SET ExpressType = 'Z'"));
             Assert.Equal(3, Sql("DELETE FROM Sorting WHERE SortingID <> 'SO1' INSERT INTO Sorting (SortingID) VALUES ('SO9') DELETE Sorting WHERE SortingID = 'nothing'"));
@@ -246,7 +246,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
-        public void Job18_CreateReturnEBill_AndAppend()
+        public void CreateReturnEBill_AndAppend()
         {
             DataTable dt = KS2_ExpressEBill.CreateReturnEBill();
             KS2_ExpressEBill.AppendExpressEBill(dt, "R1", "ZT1");
