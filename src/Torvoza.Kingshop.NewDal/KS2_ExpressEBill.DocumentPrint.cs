@@ -33,9 +33,8 @@ namespace Torvoza.Kingshop.NewDal
                         using (DbCommand dbCommand = db.GetSqlStringCommand(GlobaStaticCacheKey.SqlArea))
                         {
                             dbCommand.Connection = connection;
-                            DataTable dtTemp = db.ExecuteDataSet(dbCommand).Tables[0];
-                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtTemp);
-                            dtArea = dtTemp;
+                            dtArea = db.ExecuteDataSet(dbCommand).Tables[0];
+                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtArea);
                         }
                     }
 
@@ -99,9 +98,8 @@ namespace Torvoza.Kingshop.NewDal
                         using (DbCommand dbCommand = db.GetSqlStringCommand(GlobaStaticCacheKey.SqlArea))
                         {
                             dbCommand.Connection = connection;
-                            DataTable dtTemp = db.ExecuteDataSet(dbCommand).Tables[0];
-                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtTemp);
-                            dtArea = dtTemp;
+                            dtArea = db.ExecuteDataSet(dbCommand).Tables[0];
+                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtArea);
                         }
                     }
 
@@ -166,9 +164,8 @@ namespace Torvoza.Kingshop.NewDal
                         using (DbCommand dbCommand = db.GetSqlStringCommand(GlobaStaticCacheKey.SqlArea))
                         {
                             dbCommand.Connection = connection;
-                            DataTable dtTemp = db.ExecuteDataSet(dbCommand).Tables[0];
-                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtTemp);
-                            dtArea = dtTemp;
+                            dtArea = db.ExecuteDataSet(dbCommand).Tables[0];
+                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtArea);
                         }
                     }
 
@@ -232,9 +229,8 @@ namespace Torvoza.Kingshop.NewDal
                         using (DbCommand dbCommand = db.GetSqlStringCommand(GlobaStaticCacheKey.SqlArea))
                         {
                             dbCommand.Connection = connection;
-                            DataTable dtTemp = db.ExecuteDataSet(dbCommand).Tables[0];
-                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtTemp);
-                            dtArea = dtTemp;
+                            dtArea = db.ExecuteDataSet(dbCommand).Tables[0];
+                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtArea);
                         }
                     }
 
@@ -484,8 +480,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         dbCommand.Connection = connection;
                         dbCommand.CommandTimeout = 600;
-                        DataSet dsData = db.ExecuteDataSet(dbCommand);
-                        return dsData;
+                        return db.ExecuteDataSet(dbCommand);
                     }
 
                 }

@@ -201,8 +201,7 @@ namespace Torvoza.Kingshop.NewDal
                         db.AddInParameter(cmd, "RefundID", DbType.AnsiString, RefundID);
                         if (!string.IsNullOrWhiteSpace(BarCode)) db.AddInParameter(cmd, "BarCode", DbType.AnsiString, BarCode);
                         //执行
-                        DataSet dsTemplate = db.ExecuteDataSet(cmd);
-                        return dsTemplate;
+                        return db.ExecuteDataSet(cmd);
                     }
                 }
 

@@ -152,8 +152,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         dbCommand.Connection = connection;
                         dbCommand.CommandTimeout = 600;
-                        var ds = db.ExecuteDataSet(dbCommand);
-                        return ds;
+                        return db.ExecuteDataSet(dbCommand);
                     }
                 }
             }
@@ -394,9 +393,8 @@ namespace Torvoza.Kingshop.NewDal
                         using (DbCommand cmd = db.GetSqlStringCommand(GlobaStaticCacheKey.SqlArea))
                         {
                             cmd.Connection = connection;
-                            var dtTemp = db.ExecuteDataSet(cmd).Tables[0];
-                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtTemp);
-                            dtArea = dtTemp;
+                            dtArea = db.ExecuteDataSet(cmd).Tables[0];
+                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtArea);
                         }
                     }
 

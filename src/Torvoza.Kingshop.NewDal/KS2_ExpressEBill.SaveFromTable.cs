@@ -176,8 +176,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         dbCommand.Connection = conn;
                         dbCommand.CommandTimeout = 60000;
-                        DataSet dsDetail = db.ExecuteDataSet(dbCommand);
-                        return dsDetail;
+                        return db.ExecuteDataSet(dbCommand);
                     }
                 }
 
@@ -447,8 +446,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         dbCommand.Connection = conn;
                         dbCommand.CommandTimeout = 600;
-                        var dsDetail = db.ExecuteDataSet(dbCommand);
-                        return dsDetail;
+                        return db.ExecuteDataSet(dbCommand);
                     }
                 }
             }
@@ -484,9 +482,8 @@ namespace Torvoza.Kingshop.NewDal
                         using (dbCommand = db.GetSqlStringCommand(GlobaStaticCacheKey.SqlArea))
                         {
                             dbCommand.Connection = conn;
-                            var dtArea = db.ExecuteDataSet(dbCommand).Tables[0];
-                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtArea);
-                            dtAreaCache = dtArea;
+                            dtAreaCache = db.ExecuteDataSet(dbCommand).Tables[0];
+                            CacheHelper.SetCache(GlobaStaticCacheKey.SqlArea.ToMD5(), dtAreaCache);
                         }
                     }
                     stb.Length = 0;

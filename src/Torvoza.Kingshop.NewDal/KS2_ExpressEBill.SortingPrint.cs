@@ -46,9 +46,8 @@ namespace Torvoza.Kingshop.NewDal
                         using (DbCommand areaCmd = db.GetSqlStringCommand(GlobaStaticCacheKey.SqlArea))
                         {
                             areaCmd.Connection = conn;
-                            DataTable dtNewArea = db.ExecuteDataSet(areaCmd).Tables[0];
-                            CacheHelper.SetCache(Extension.ToMD5(GlobaStaticCacheKey.SqlArea), dtNewArea);
-                            dtArea = dtNewArea;
+                            dtArea = db.ExecuteDataSet(areaCmd).Tables[0];
+                            CacheHelper.SetCache(Extension.ToMD5(GlobaStaticCacheKey.SqlArea), dtArea);
                         }
                     }
                     var sizeAdd = SizeField.GetSizeAddField(maxSize, "CB.");
@@ -245,8 +244,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         cmd.Connection = conn;
                         cmd.CommandTimeout = 600; //在cmd上增加数据库连接对于读取时间的限制
-                        DataSet ds = db.ExecuteDataSet(cmd);
-                        return ds;
+                        return db.ExecuteDataSet(cmd);
                     }
                 }
             }

@@ -329,8 +329,7 @@ namespace Torvoza.Kingshop.NewDal
                         dbCommand.Connection = conn;
                         db.AddInParameter(dbCommand, "KSCustomer_ID", System.Data.DbType.AnsiString, sSellerID);
                         db.AddInParameter(dbCommand, "CpCode", System.Data.DbType.AnsiString, sCpCode);
-                        DataSet dsRet = DatabaseService.ExecuteDataSetWithKey(dbCommand);
-                        return dsRet;
+                        return DatabaseService.ExecuteDataSetWithKey(dbCommand);
                     }
                 }
             }
@@ -429,8 +428,7 @@ namespace Torvoza.Kingshop.NewDal
                         dbCommand.Connection = conn;
                         db.AddInParameter(dbCommand, "KSCustomer_ID", System.Data.DbType.AnsiString, sSellerID);
                         db.AddInParameter(dbCommand, "CpCode", System.Data.DbType.AnsiString, sCpCode);
-                        DataSet dsRet = DatabaseService.ExecuteDataSetWithKey(dbCommand);
-                        return dsRet;
+                        return DatabaseService.ExecuteDataSetWithKey(dbCommand);
                     }
                 }
             }
@@ -477,8 +475,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         dbCommand.Connection = conn;
                         db.AddInParameter(dbCommand, "KSCustomer_ID", System.Data.DbType.AnsiString, sSellerID);
-                        DataSet dsRet = DatabaseService.ExecuteDataSetWithKey(dbCommand);
-                        return dsRet;
+                        return DatabaseService.ExecuteDataSetWithKey(dbCommand);
                     }
                 }
             }
