@@ -263,7 +263,7 @@ namespace Torvoza.Kingshop.NewDal
                     int columnCount;
                     using (DbCommand dbCommand = db.GetSqlStringCommand("SELECT Count(*) FROM sysColumns WHERE ID=Object_ID('KS2_RetailOrder') AND Name='IsInsurance'"))
                     {
-                        columnCount = (int)db.ExecuteScalar(dbCommand); ;
+                        columnCount = (int)db.ExecuteScalar(dbCommand);
                     }
                     if (columnCount > 0)
                     {

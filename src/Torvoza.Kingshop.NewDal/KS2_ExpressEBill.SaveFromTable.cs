@@ -128,14 +128,14 @@ namespace Torvoza.Kingshop.NewDal
                     }
                     string tempPosition = GetPosition(retailOrderGoodsTempTable, conn);
                     var locMode = Fgs.DAL.OptionsSetNet.GetOptionDataByName("LocationUseMode");//01.检查系统启用方式
-                    var existLoq2 = Fgs.DAL.Generic.ExistsTable("Location2");
+                    var existLocation2 = Fgs.DAL.Generic.ExistsTable("Location2");
                     //考虑播种单拆分到一品牌一箱的情况，数据行会重复，需要去重 2023/11/01 
                     stb.Clear();
                     stb.AppendLine("SELECT  ROW_NUMBER() OVER(PARTITION BY A.RetailOrderID,A.BarCode,A.DiscountPrice ORDER BY A.DiscountPrice) AS RowNum");
                     stb.AppendLine("\t\t, A.RetailOrderID , A.SortingID , A.Goods_No , g.Goods_Name ");
                     stb.AppendLine("\t\t, A.BarCode , A.Quantity , A.Long , A.ColorID , A.Color , A.Size ");
                     stb.AppendLine("     , A.WebGoodsName, A.SkuPropertiesName ");
-                    if (existLoq2)
+                    if (existLocation2)
                         stb.AppendLine("       ,L2.Location  Location3, L2.Location2 ");
                     else
                         stb.AppendLine("       ,L.Location ");
@@ -163,7 +163,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         stb.AppendLine(" AND L.[Size]=A.[Size]");
                     }
-                    if (existLoq2)
+                    if (existLocation2)
                     {
                         stb.AppendLine("LEFT JOIN Location2 L2 ON A.Warehouse_No = L2.Warehouse_No AND A.Goods_No = L2.Goods_No AND A.ColorID = L2.ColorId AND A.Size = L2.Size ");
                         stb.AppendLine("ORDER BY L2.Location, L2.Location2 DESC");
