@@ -6,7 +6,7 @@ using Xunit;
 namespace Torvoza.Kingshop.NewDal.Tests
 {
     /// <summary>
-    /// 作业 9、14、15: 向快递公司取号所需的订单数据、播种批次货品、换货原单
+    /// 向快递公司取号所需的订单数据、播种批次货品、换货原单
     /// </summary>
     public class CarrierOrderTests : DbTest
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace Torvoza.Kingshop.NewDal.Tests
 {
     /// <summary>
-    /// 作业 10-13: 云打印参数、面单打印数据、单据打印基础数据、单据打印日志
+    /// 云打印参数、面单打印数据、单据打印基础数据、单据打印日志
     /// </summary>
     public class PrintTests : DbTest
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Torvoza.Kingshop.NewDal.Tests
 {
     /// <summary>
-    /// 作业 1-4: 库存与面单地址的绑定、发货地址、网点与地址、电子面单基础数据
+    /// 库存与面单地址的绑定、发货地址、网点与地址、电子面单基础数据
     /// </summary>
     public class StockAndBranchTests : DbTest
     {

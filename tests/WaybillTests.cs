@@ -8,7 +8,7 @@ using Xunit;
 namespace Torvoza.Kingshop.NewDal.Tests
 {
     /// <summary>
-    /// 作业 5-8、16-18: 保存、查找、取消面单, 回写单据, 京东地区, 执行 SQL, 面单请求结果表
+    /// 保存、查找、取消面单, 回写单据, 京东地区, 执行 SQL, 面单请求结果表
     /// </summary>
     public class WaybillTests : DbTest
     {
