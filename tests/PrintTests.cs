@@ -16,7 +16,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
                     ('S01', N'一号店', 1, 'K1', 'U1', 'SK1'), ('S02', N'通道店', 1, 'K2', 'U2', ''), ('S03', N'拼多多店', 2, 'K3', 'U3', '')
                 INSERT INTO KS2_Logistics (LogisticsID, LogisticsName, CpCode, JDCpCode) VALUES ('ZTO', N'中通', 'ZTO', 'ZTO-JD'), ('JDL', N'京东', 'JD', 'JD')
                 INSERT INTO KS2_LogisticsEExpressAdd (LogisticsID, EExpressType, CpCode, TemplateType) VALUES ('ZTO', 1, 'ZTO-CN', 0)
-                INSERT INTO KS2_ExpressPrintSetting (LogisticsID, EExpressType, TemplateType, SettingJson, CustomAreaTemplateID) VALUES ('ZTO', 0, 0, '{s}', 'CA1')
+                INSERT INTO KS2_ExpressPrintSetting (LogisticsID, EExpressType, TemplateType, SettingJson, CustomAreaTemplateID) VALUES ('ZTO', 1, 0, '{s}', 'CA1')
                 INSERT INTO KS2_ExpressEBillTemplate (CpCode, TemplateID, TemplateName, TemplateUrl, EExpressType, TemplateType) VALUES
                     ('ZTO-CN', 'T1', N'标准', 'http://t/1', 0, 0), ('JD', 'T2', N'京东标准', 'http://t/jd', 2, 0), ('JD', 'T3', N'京东自定义', 'http://t/jdc', 2, 0)
                 INSERT INTO KS2_RetailOrder (RetailOrderID, EOrderID, KSCustomer_ID, PlatformID, LogisticsID, EExpressType, ExpressNo, IsManual) VALUES
@@ -70,6 +70,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal("ZTO-CN", delivery.Select("DeliveryID = 'D3'")[0]["CpCode"]);
             Assert.Equal("U2|K2|DX1|PD-D1", Param(delivery.Select("DeliveryID = 'D1'")[0]));
             Assert.Equal("||DX2|PD-D2", Param(delivery.Select("DeliveryID = 'D2'")[0]));
+            Assert.Equal("{s}|CA1", Cols(delivery.Select("DeliveryID = 'D1'")[0], "SettingJson", "CustomAreaTemplateID"));
 
             DataRow sorting = Dal.GetCaiNiaoSortingPrintParameter(Set(Ids("SortingID", "SO1"))).Tables[0].Rows.Cast<DataRow>().Single();
             Assert.Equal("U2|K2|SX1|PD-S1", Param(sorting));

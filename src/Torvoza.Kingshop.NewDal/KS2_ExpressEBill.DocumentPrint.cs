@@ -384,7 +384,7 @@ namespace Torvoza.Kingshop.NewDal
                     strSql.AppendLine(" LEFT JOIN KS2_Customer B  ON DPL.KSCustomer_ID = B.KSCustomer_ID");
                     strSql.AppendLine(" INNER JOIN KS2_Logistics D  ON DPL.LogisticsID = D.LogisticsID");
                     strSql.AppendLine(" LEFT JOIN KS2_LogisticsEExpressAdd CE ON D.LogisticsID = CE.LogisticsID AND CASE WHEN ISNULL(DPL.EBillType,0)=0 THEN 1 ELSE DPL.EBillType END=CE.EExpressType");
-                    strSql.AppendLine(" LEFT JOIN KS2_ExpressPrintSetting E  ON DPL.LogisticsID = E.LogisticsID AND ISNULL(DPL.EBillType,0)=E.EExpressType AND ISNULL(CE.TemplateType,0)=ISNULL(E.TemplateType,0)");
+                    strSql.AppendLine(" LEFT JOIN KS2_ExpressPrintSetting E  ON DPL.LogisticsID = E.LogisticsID AND CASE WHEN ISNULL(DPL.EBillType,0)=0 THEN 1 ELSE DPL.EBillType END=E.EExpressType AND ISNULL(CE.TemplateType,0)=ISNULL(E.TemplateType,0)");
                     strSql.AppendLine(" WHERE EXISTS(SELECT 1 FROM [" + tempOrderNo + "] CA WHERE CA.[" + idName + "] = A.[" + idName + "])");
 
                     using (DbCommand dbCommand = db.GetSqlStringCommand(strSql.ToString()))

@@ -197,7 +197,7 @@ namespace Torvoza.Kingshop.NewDal
                     query.AppendLine(" LEFT JOIN KS2_Customer B  ON DPL.KSCustomer_ID = B.KSCustomer_ID");
                     query.AppendLine(" INNER JOIN KS2_Logistics D  ON DPL.LogisticsID = D.LogisticsID");
                     query.AppendLine(" LEFT JOIN KS2_LogisticsEExpressAdd CE ON D.LogisticsID = CE.LogisticsID AND CASE WHEN ISNULL(DPL.EBillType,0)=0 THEN 1 ELSE DPL.EBillType END=CE.EExpressType");
-                    query.AppendLine(" LEFT JOIN KS2_ExpressPrintSetting E  ON DPL.LogisticsID = E.LogisticsID AND ISNULL(DPL.EBillType,0)=E.EExpressType AND ISNULL(CE.TemplateType,0)=ISNULL(E.TemplateType,0)");
+                    query.AppendLine(" LEFT JOIN KS2_ExpressPrintSetting E  ON DPL.LogisticsID = E.LogisticsID AND CASE WHEN ISNULL(DPL.EBillType,0)=0 THEN 1 ELSE DPL.EBillType END=E.EExpressType AND ISNULL(CE.TemplateType,0)=ISNULL(E.TemplateType,0)");
                     query.AppendLine(" WHERE EXISTS(SELECT 1 FROM [" + tmpTableName + "] CA WHERE CA.DeliveryID = A.DeliveryID)");
 
                     using (DbCommand dbCommand = db.GetSqlStringCommand(query.ToString()))

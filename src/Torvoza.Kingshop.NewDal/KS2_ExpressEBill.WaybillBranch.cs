@@ -117,7 +117,7 @@ namespace Torvoza.Kingshop.NewDal
                     strSql.AppendLine(" INNER JOIN KS2_ExpressEBill C WITH(NOLOCK) ON A.RetailOrderID = C.RetailOrderID");
                     strSql.AppendLine(" INNER JOIN KS2_Logistics D WITH(NOLOCK) ON A.LogisticsID = D.LogisticsID");
                     strSql.AppendLine(" LEFT JOIN KS2_LogisticsEExpressAdd CE ON D.LogisticsID = CE.LogisticsID AND CASE WHEN ISNULL(A.EExpressType,0)=0 THEN 1 ELSE A.EExpressType END=CE.EExpressType");
-                    strSql.AppendLine(" LEFT JOIN KS2_ExpressPrintSetting E WITH(NOLOCK) ON A.LogisticsID = E.LogisticsID AND ISNULL(A.EExpressType,0)=E.EExpressType AND ISNULL(CE.TemplateType,0)=ISNULL(E.TemplateType,0)");
+                    strSql.AppendLine(" LEFT JOIN KS2_ExpressPrintSetting E WITH(NOLOCK) ON A.LogisticsID = E.LogisticsID AND CASE WHEN ISNULL(A.EExpressType,0)=0 THEN 1 ELSE A.EExpressType END=E.EExpressType AND ISNULL(CE.TemplateType,0)=ISNULL(E.TemplateType,0)");
                     strSql.AppendLine(" WHERE EXISTS(SELECT 1 FROM [" + sRetailOrderID + "] CA WHERE CA.RetailOrderID = A.RetailOrderID)");
 
                     using (dbCommand = db.GetSqlStringCommand(strSql.ToString()))
