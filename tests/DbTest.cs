@@ -30,7 +30,8 @@ namespace Torvoza.Kingshop.NewDal.Tests
             string schema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema", "EOMS.sql"));
             foreach (string batch in Regex.Split(schema, @"^\s*GO\s*$", RegexOptions.Multiline)) Dal.ExecuteSqlString(batch);
             Sql(@"INSERT INTO KS2_Area (ID, Name, Type, ParentID) VALUES (330000, N'浙江省', 3, 0), (330100, N'杭州市', 4, 330000),
-                (330106, N'西湖区', 5, 330100), (440000, N'广东省', 3, 0), (440300, N'深圳市', 4, 440000), (440305, N'南山区', 5, 440300)");
+                (330106, N'西湖区', 5, 330100), (440000, N'广东省', 3, 0), (440300, N'深圳市', 4, 440000), (440305, N'南山区', 5, 440300),
+                (360000, N'江西省', 3, 0), (360100, N'南昌市', 4, 360000), (360103, N'西湖区', 5, 360100)");
             SchemaTables = TableNames();
         }
 

@@ -232,7 +232,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             int touched = Dal.UpdateJDID(Table("T", "areaId, areaName, level", Row("15", "浙江", 1), Row("1213", "杭州", 2), Row("3344", "南山区", 3), Row("99", "广东省", 2)));
 
             DataTable areas = Query("SELECT ID, JDID FROM KS2_Area ORDER BY ID");
-            Assert.Equal("330000=15,330100=1213,330106=,440000=,440300=,440305=3344",
+            Assert.Equal("330000=15,330100=1213,330106=,360000=,360100=,360103=,440000=,440300=,440305=3344",
                 string.Join(",", areas.Rows.Cast<DataRow>().Select(r => r["ID"] + "=" + r["JDID"])));
             Assert.Equal(3, touched);
         }

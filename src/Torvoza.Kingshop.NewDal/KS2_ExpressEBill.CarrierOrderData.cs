@@ -34,10 +34,10 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("A.ReceiverCity,CAST(Isnull((SELECT max(ID) FROM KS2_Area k2 WHERE k2.Name = a.ReceiverCity "
                                 + "AND K2.Type = 4), '0') AS BIGINT) CityCode,");
                     sb.AppendLine("A.ReceiverDistrict,CAST(Isnull((SELECT max(ID) FROM KS2_Area k3 WHERE k3.Name = a.ReceiverDistrict "
-                                 + "AND K3.Type = 5), '0') AS BIGINT) DistrictCode,");
+                                 + "AND K3.Type = 5 AND k3.ParentID IN (SELECT k4.ID FROM KS2_Area k4 WHERE k4.Name = a.ReceiverCity AND k4.Type = 4)), '0') AS BIGINT) DistrictCode,");
                     sb.AppendLine("A.ReceiverStreet,CAST(Isnull((SELECT max(k6.ID) FROM KS2_Area k5 INNER JOIN KS2_AreaStreet k6 "
                                  + "ON k5.ID = k6.ParentID WHERE k5.Name = a.ReceiverDistrict "
-                                + "AND K5.Type = 5), '0') AS BIGINT) StreetCode,");
+                                + "AND K5.Type = 5 AND k5.ParentID IN (SELECT k4.ID FROM KS2_Area k4 WHERE k4.Name = a.ReceiverCity AND k4.Type = 4)), '0') AS BIGINT) StreetCode,");
                     sb.AppendLine("Isnull(B.Warehouse_No,'') Warehouse_No,Isnull(a.Customer_id,'') Customer_id,Isnull(CE.CpCode,C.CpCode) CpCode,D.AppKey,D.AppSecret,D.SellerNo,D.SessionKey,Isnull(E.BranchCode, '') BranchCode");
                     sb.AppendLine(",ISNULL(A.ExpressType,C.ExpressType) ExpressType");
                     sb.AppendLine("    , D.SendPerson,D.SendMobile,D.SendPhone");

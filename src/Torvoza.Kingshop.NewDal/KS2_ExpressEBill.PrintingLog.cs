@@ -252,8 +252,8 @@ namespace Torvoza.Kingshop.NewDal
                     query.AppendLine("SELECT TOP 1 K.PickingID AS BillID, A.RetailOrderID,A.OAID,A.EOrderID,ISNULL(GT.OrderChannelsType,G.OrderChannelsType) OrderChannelsType,A.ReceiverName,A.ReceiverAddress,A.ReceiverMobile,A.ReceiverPhone,");
                     query.AppendLine("A.ReceiverState,Isnull((SELECT max(ID) FROM KS2_Area k1 WHERE k1.Name = a.ReceiverState AND K1.Type = 3), '0') StateCode,");
                     query.AppendLine("A.ReceiverCity,Isnull((SELECT max(ID) FROM KS2_Area k2 WHERE k2.Name = a.ReceiverCity AND K2.Type = 4), '0') CityCode,");
-                    query.AppendLine("A.ReceiverDistrict,Isnull((SELECT max(ID) FROM KS2_Area k3 WHERE k3.Name = a.ReceiverDistrict AND K3.Type = 5), '0') DistrictCode,");
-                    query.AppendLine("A.ReceiverStreet,Isnull((SELECT max(k6.ID) FROM KS2_Area k5 INNER JOIN KS2_AreaStreet k6 ON k5.ID = k6.ParentID WHERE k5.Name = a.ReceiverDistrict AND K5.Type = 5), '0') StreetCode,");
+                    query.AppendLine("A.ReceiverDistrict,Isnull((SELECT max(ID) FROM KS2_Area k3 WHERE k3.Name = a.ReceiverDistrict AND K3.Type = 5 AND k3.ParentID IN (SELECT k4.ID FROM KS2_Area k4 WHERE k4.Name = a.ReceiverCity AND k4.Type = 4)), '0') DistrictCode,");
+                    query.AppendLine("A.ReceiverStreet,Isnull((SELECT max(k6.ID) FROM KS2_Area k5 INNER JOIN KS2_AreaStreet k6 ON k5.ID = k6.ParentID WHERE k5.Name = a.ReceiverDistrict AND K5.Type = 5 AND k5.ParentID IN (SELECT k4.ID FROM KS2_Area k4 WHERE k4.Name = a.ReceiverCity AND k4.Type = 4)), '0') StreetCode,");
                     query.AppendLine("Isnull(B.Warehouse_No,'') Warehouse_No,Isnull(a.Customer_id,'') Customer_id,COALESCE(CE.CpCode,C.CpCode,C.JDCpCode) CpCode, D.AppKey, D.AppSecret, D.SellerNo, D.SessionKey, Isnull(E.BranchCode, '') BranchCode");
                     query.AppendLine(",ISNULL(A.ExpressType,C.ExpressType) ExpressType, D.SendPerson AS SendName, D.SendPhone, D.SendMobile, D.SendAddress");
                     query.AppendLine(",ISNULL(D.RealUserId,'') RealUserId,D.MarketID,A.LogisticsID");
