@@ -200,6 +200,10 @@ namespace Torvoza.Kingshop.NewDal.Tests
             DataRow dealeReturn = Dal.GetShopDealeReturnPrintingBaseData("DR1").Tables[0].Rows[0];
             Assert.Equal("浙江省|杭州市|西湖区|浙江省|杭州市|西湖区", Areas(dealeReturn));
             Assert.Equal("1|30|西湖店|杭州仓", dealeReturn["GoodsQuantity"] + "|" + Convert.ToDecimal(dealeReturn["PaymentAmount"]) + "|" + dealeReturn["SendUnitName"] + "|" + dealeReturn["ReceiverUnitName"]);
+
+            // 只写了省的地址, 同名的区取该省的
+            Sql("INSERT INTO Customer (Customer_ID, Address) VALUES ('C03', N'江西西湖区桃花路1号') INSERT INTO DealeReturn (DealereturnID, Warehouse_No, Customer_id) VALUES ('DR2', 'W01', 'C03')");
+            Assert.Equal("江西省|南昌市|西湖区|浙江省|杭州市|西湖区", Areas(Dal.GetShopDealeReturnPrintingBaseData("DR2").Tables[0].Rows[0]));
         }
 
         [Fact]

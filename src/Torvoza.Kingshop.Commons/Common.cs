@@ -46,7 +46,7 @@ namespace Torvoza.Kingshop.Commons
             string rest = address.Trim();
             DataRow state = Match(dtArea, 3, null, ref rest, isMatchShortName);
             DataRow city = Match(dtArea, 4, state, ref rest, isMatchShortName);
-            DataRow district = Match(dtArea, 5, city, ref rest, isMatchShortName);
+            DataRow district = Match(dtArea, 5, city, ref rest, isMatchShortName, city == null ? state : null);
             if (isFillParent)
             {
                 if (city == null && district != null) city = Parent(dtArea, district);
@@ -58,8 +58,8 @@ namespace Torvoza.Kingshop.Commons
             return info;
         }
 
-        /// <summary>在地址剩余部分的开头找该级地区 (取最长的匹配), 找到时去掉这一段</summary>
-        private static DataRow Match(DataTable dtArea, int type, DataRow parent, ref string rest, bool isMatchShortName)
+        /// <summary>在地址剩余部分的开头找该级地区 (取最长的匹配), 找到时去掉这一段; 给了 grandParent 时须在其下级之下</summary>
+        private static DataRow Match(DataTable dtArea, int type, DataRow parent, ref string rest, bool isMatchShortName, DataRow grandParent = null)
         {
             DataRow best = null;
             int bestLength = 0;
@@ -71,7 +71,7 @@ namespace Torvoza.Kingshop.Commons
                 int length = 0;
                 if (name.Length > 0 && rest.StartsWith(name, StringComparison.Ordinal)) length = name.Length;
                 else if (isMatchShortName && ShortName(name).Length >= 2 && rest.StartsWith(ShortName(name), StringComparison.Ordinal)) length = ShortName(name).Length;
-                if (length > bestLength)
+                if (length > bestLength && (grandParent == null || ConvertService.ConvertToString(Parent(dtArea, row)?["ParentID"]) == ConvertService.ConvertToString(grandParent["ID"])))
                 {
                     best = row;
                     bestLength = length;
